@@ -1,0 +1,23 @@
+using System;
+
+namespace TELTATRO.LiveHelpServerKit
+{
+	public class PulseGroup
+	{
+		public Guid ID
+		{
+			get;
+			set;
+		}
+		public string Name
+		{
+			get;
+			set;
+		}
+		public bool IsSystem
+		{
+			get;
+			set;
+		}
+	}
+}

@@ -1,0 +1,49 @@
+namespace App.FeedbackServerApp
+{
+  using System.Drawing;
+  using System.Windows.Forms;
+  using B3.AppKit;
+
+  /// <summary>
+  /// Command to uninstall the Pulse Server
+  /// </summary>
+  [FileCommandGroupAttribute]
+  public class FileUninstallFeedbackServerCommand : Command
+  {
+    /// <summary>
+    /// Gets the text to display on the menu item
+    /// </summary>
+    /// <value>The menu title.</value>
+    public override string MenuTitle
+    {
+      get { return "Uninstall Pulse Server..."; }
+    }
+
+    /// <summary>
+    /// Gets the image to display in the menu item
+    /// </summary>
+    /// <value>The image.</value>
+    public override Image Image
+    {
+      get { return LoadImage (typeof (Editor), "FeedbackServer/FileUninstallFeedbackServerCommand.Image"); }
+    }
+
+    /// <summary>
+    /// Gets the text to display in the tooltip
+    /// </summary>
+    /// <value>The tool tip text.</value>
+    public override string ToolTipText
+    {
+      get { return "Uninstall Pulse Server"; }
+    }
+
+    /// <summary>
+    /// Gets the type of display style the command should use when it's displayed on the toolstrip.
+    /// </summary>
+    /// <value>The display style.</value>
+    public override ToolStripItemDisplayStyle DisplayStyle
+    {
+      get { return ToolStripItemDisplayStyle.ImageAndText; }
+    }
+  }
+}

@@ -1,0 +1,60 @@
+namespace App.FeedbackServerApp
+{
+  using System.Drawing;
+  using System.Windows.Forms;
+  using B3.AppKit;
+
+  public enum ServiceRunningState : int
+  {
+    Unknown = 0,
+
+    Running = 1,
+
+    Stopped = 2,
+
+    NotFound = 3
+  }
+
+  /// <summary>
+  /// Command to configure Pulse
+  /// </summary>
+  [FileCommandGroupAttribute]
+  public class FileInstallFeedbackServerCommand : Command
+  {
+    /// <summary>
+    /// Gets the text to display on the menu item
+    /// </summary>
+    /// <value>The menu title.</value>
+    public override string MenuTitle
+    {
+      get { return "Configure Pulse"; }
+    }
+
+    /// <summary>
+    /// Gets the image to display in the menu item
+    /// </summary>
+    /// <value>The image.</value>
+    public override Image Image
+    {
+      get { return this.LoadImage(typeof(Resources), "FeedbackServer/FileInstallFeedbackServerCommand.Image"); }
+    }
+
+    /// <summary>
+    /// Gets the text to display in the tooltip
+    /// </summary>
+    /// <value>The tool tip text.</value>
+    public override string ToolTipText
+    {
+      get { return "Configure Pulse"; }
+    }
+
+    /// <summary>
+    /// Gets the type of display style the command should use when it's displayed on the toolstrip.
+    /// </summary>
+    /// <value>The display style.</value>
+    public override ToolStripItemDisplayStyle DisplayStyle
+    {
+      get { return ToolStripItemDisplayStyle.ImageAndText; }
+    }
+  }
+}

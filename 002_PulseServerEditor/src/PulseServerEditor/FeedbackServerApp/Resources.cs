@@ -1,0 +1,6 @@
+namespace App.FeedbackServerApp
+{
+  public class Resources
+  {
+  }
+}
