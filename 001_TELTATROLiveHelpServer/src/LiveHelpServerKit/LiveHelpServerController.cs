@@ -551,12 +551,12 @@ WHERE     (CommentID = @CommentID)
                 requestUrl = WebApplication.Shared.RequestUrl.ToString();
             }
 
-            LiveHelpLicenseController licenseController =
-                new LiveHelpLicenseController(requestUrl, mConfiguration.IsTorbeTraMode);
+            LiveHelpServerLicenseController licenseController =
+                new LiveHelpServerLicenseController(requestUrl, mConfiguration.IsTorbeTraMode);
 
             // Verify Key
             bool isNotActivated = false;
-            if (!licenseController.VerifyUserKey(liveHelpKey, ref isNotActivated))
+            if (!licenseController.VerifyUserKey(liveHelpKey, out isNotActivated))
             {
                 throw new LiveHelpServerException(LHSS.InvalidKey, LiveHelpExceptionCode.Error);
             }

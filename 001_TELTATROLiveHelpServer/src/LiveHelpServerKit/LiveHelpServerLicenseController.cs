@@ -20,6 +20,11 @@ namespace TELTATRO.LiveHelpServerKit
 			mEvalPublicKey = new Url("resources:License/NotForResale/Public.xml");
 			mPublicKey = new Url("resources:License/FeedbackServerAdmin/Public.xml");
 		}
+
+		public LiveHelpServerLicenseController(string requestUrl, bool isTorbeTraMode) : this()
+		{
+			mIsMadCapMode = isTorbeTraMode;
+		}
 		
 		public IUrl PublicKey
 		{

@@ -8,7 +8,6 @@ using TELTATRO.CoreKit;
 using TELTATRO.SqlKit;
 using TELTATRO.XmlKit;
 using TELTATRO.WebServiceKit;
-using TELTATRO.IndexingKit.Dictionary.SearchBuilders;
 using TELTATRO.IndexingQueryKit;
 using TELTATRO.LiveHelpKeyKit;
 using TELTATRO.LiveHelpCommonKit;

@@ -22,7 +22,6 @@ using TELTATRO.IndexingQueryKit;
 using TELTATRO.LicensingKit;
 using TELTATRO.LicensingKeyKit;
 using TELTATRO.LiveHelpKeyKit;
-using TELTATRO.WebServiceKit.Minifyer;
 using TELTATRO.LiveHelpCommonKit;
 using TELTATRO.LiveHelpServerKit;
 using TELTATRO.TaskSchedulerKit;

@@ -795,7 +795,7 @@ WHERE     (ProjectSetup.LiveHelpKey = @LiveHelpKey)
                 node.SetAttributeString("Zip", profile.GetItem("PostalCode"));
                 int genderID = Value.GetIntValue(profile.GetItem("Gender"), 0);
                 Gender gender = (Gender)genderID;
-                if (gender != Gender.Unspecified)
+                if (gender != Gender.Default)
                 {
                     node.SetAttributeString("Gender", gender.ToString());
                 }

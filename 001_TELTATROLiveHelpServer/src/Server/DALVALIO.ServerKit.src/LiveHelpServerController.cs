@@ -5,7 +5,6 @@ using System.Data.Common;
 
 using TELTATRO.CoreKit;
 using TELTATRO.SqlKit;
-using TELTATRO.SqlKit.DataSetKit;
 using TELTATRO.XmlKit;
 using TELTATRO.LicensingKit;
 using TELTATRO.WebServiceKit;

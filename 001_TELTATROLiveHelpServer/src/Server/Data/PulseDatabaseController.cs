@@ -639,12 +639,7 @@ namespace TELTATRO.LiveHelpServerKit
 			{
 				wrapper.Connect();
 				string queryString = @"
-if (@Sequence is null)
-BEGIN
-	SELECT @Sequence  = Sequence from Activity where Id = @ActivityId
-END
-
-INSERT into [ActivityDelivery] (Id, ActivityId, FeedFilterId, IsPrimary, Sequence, Notify, State, Delivered) Values (@Id, @ActivityId, @FeedFilterID, @IsPrimary, @Sequence, @Notify, @State, @Delivered)
+INSERT into [ActivityDelivery] (Id, ActivityId, FeedFilterId, IsPrimary, Sequence, Notify, State, Delivered) Values (@Id, @ActivityId, @FeedFilterID, @IsPrimary, COALESCE(@Sequence, (SELECT Sequence from Activity where Id = @ActivityId)), @Notify, @State, @Delivered)
 ";
 
 				using(DbCommand cmd = wrapper.CreateCommand())

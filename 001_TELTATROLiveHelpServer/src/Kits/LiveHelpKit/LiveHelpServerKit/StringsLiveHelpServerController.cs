@@ -4,6 +4,11 @@ namespace TELTATRO.LiveHelpServerKit
 {
     internal abstract class S : StringManager
     {
+        public static string Get(string s)
+        {
+            return s;
+        }
+
         public static string Get(int id, string s)
         {
             return StringManager.Get(typeof(S), id, s);
