@@ -241,7 +241,7 @@ namespace TELTATRO.LiveHelpServerKit
                  List<Guid> feeds = PulseDatabaseController.Shared.ListFeedChildren(helpSystem.PulseFeedID.Value);
                  foreach (Guid feedId in feeds)
                  {
-                     PulseDatabaseController.Shared.DeletePage(feedId);
+                     PulseDatabaseController.Shared.DeletePage(PulseDatabaseController.Shared.GetPageIDForFeed(feedId));
                  }
                  Guid accountId = PulseDatabaseController.Shared.GetAccountIdByFeedId(helpSystem.PulseFeedID.Value);
                  if (accountId != Guid.Empty)

@@ -135,7 +135,7 @@ namespace TELTATRO.SqlKit
         private static readonly Regex smR14 = new Regex(@"\bAVG\s*\(\s*([\w.\[\]]+)\s*\)", Options);
         private static readonly Regex smR13 = new Regex(
             @"(?<=\b(?:FROM|JOIN|INTO|UPDATE|TABLE|DELETE)\s+\(*\s*)" + Id + @"|\[[^\]]+\](?=\s*\.)|(?<![\w@.\[\u0001])\w+(?=\s*\.)", Options);
-        private static readonly Regex smSchemaChange = new Regex(@"^(?:\s|--[^\n]*|/\*.*?\*/)*(?:CREATE|DROP|ALTER|RENAME)\b", Options);
+        private static readonly Regex smSchemaChange = new Regex(@"^(?>\s+|--[^\n]*|/\*.*?\*/)*(?:CREATE|DROP|ALTER|RENAME)\b", Options);
         private static readonly HashSet<string> smNotAlias = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "ON", "INNER", "LEFT", "RIGHT", "FULL", "OUTER", "CROSS", "JOIN", "WHERE", "GROUP", "ORDER", "SET", "UNION", "AS"
@@ -157,7 +157,7 @@ namespace TELTATRO.SqlKit
             }
         }
 
-        /// <summary>The tables of the connection's current database (lower case -> spelling), read once and cached.</summary>
+        /// <summary>The tables of the connection's current database (any case -> spelling), read once and cached.</summary>
         public static Dictionary<string, string> GetTableNames(MySqlConnection connection)
         {
             string database = connection.Database;
@@ -186,9 +186,12 @@ namespace TELTATRO.SqlKit
                     }
                 }
             }
-            lock (smTableNames)
+            if (tables.Count > 0)
             {
-                smTableNames[key] = tables;
+                lock (smTableNames)
+                {
+                    smTableNames[key] = tables;
+                }
             }
             return tables;
         }

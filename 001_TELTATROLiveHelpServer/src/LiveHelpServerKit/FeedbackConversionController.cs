@@ -380,7 +380,7 @@ namespace TELTATRO.LiveHelpServerKit
 				}
 				string comment = (string)row["Comment"];
 				DateTime timeStamp = (DateTime)row["Timestamp"];
-				feedbackComments.Add(new ImportCommentData() { Comment = comment, CommentID = commentGuid, ParentCommentID = (tGuid == Guid.Empty) ? null : new Guid?(tGuid), RowID = rowID, Timestamp = timeStamp, TopicID = topicID, UserGuid = (userGuid == Guid.Empty) ? null : new Guid?(userGuid) });
+				feedbackComments.Add(new ImportCommentData() { Comment = comment, CommentID = commentGuid, ParentCommentID = (tGuid == Guid.Empty) ? null : new Guid?(tGuid), RowID = rowID, Status = status, Timestamp = timeStamp, TopicID = topicID, UserGuid = (userGuid == Guid.Empty) ? null : new Guid?(userGuid) });
 			}
 			return feedbackComments;
 		}

@@ -5,9 +5,9 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Windows.Forms;
 
-using B3.AppKit;
+using TELTATRO.AppKit;
 using TELTATRO.LiveHelpServerKit;
-using B3.SqlKit;
+using TELTATRO.SqlKit;
 
 using App.FeedbackServerApp;
 

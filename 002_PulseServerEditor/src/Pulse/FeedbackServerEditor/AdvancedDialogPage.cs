@@ -1,11 +1,11 @@
 using System;
 using System.ComponentModel;
 using System.Windows.Forms;
-using B3.CoreKit;
+using TELTATRO.CoreKit;
 
 namespace App.FeedbackServerApp
 {
-    public class AdvancedDialogPage : B3.AppKit.Dialog
+    public class AdvancedDialogPage : TELTATRO.AppKit.Dialog
     {
         private IContainer components;
         private Label label1;
@@ -13,8 +13,8 @@ namespace App.FeedbackServerApp
         private ComboBox sync_attribute_FeedbackServerUserProfileActivationFailurePage;
         private Label label2;
         private ComboBox sync_attribute_FeedbackServerUserProfileActivationSuccessPage;
-        private B3.AppKit.CustomWebBrowser mActivationFailureBrowser;
-        private B3.AppKit.CustomWebBrowser mActivationSuccessBrowser;
+        private TELTATRO.AppKit.CustomWebBrowser mActivationFailureBrowser;
+        private TELTATRO.AppKit.CustomWebBrowser mActivationSuccessBrowser;
 
         public AdvancedDialogPage()
         {
@@ -75,8 +75,8 @@ namespace App.FeedbackServerApp
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(AdvancedDialogPage));
             this.label1 = new System.Windows.Forms.Label();
             this.groupBox1 = new System.Windows.Forms.GroupBox();
-            this.mActivationFailureBrowser = new B3.AppKit.CustomWebBrowser();
-            this.mActivationSuccessBrowser = new B3.AppKit.CustomWebBrowser();
+            this.mActivationFailureBrowser = new TELTATRO.AppKit.CustomWebBrowser();
+            this.mActivationSuccessBrowser = new TELTATRO.AppKit.CustomWebBrowser();
             this.sync_attribute_FeedbackServerUserProfileActivationFailurePage = new System.Windows.Forms.ComboBox();
             this.label2 = new System.Windows.Forms.Label();
             this.sync_attribute_FeedbackServerUserProfileActivationSuccessPage = new System.Windows.Forms.ComboBox();

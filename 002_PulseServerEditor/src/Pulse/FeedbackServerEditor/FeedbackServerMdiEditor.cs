@@ -1,15 +1,14 @@
 using System;
 using App.FeedbackServer;
-using B3.ActiveDirectoryKit;
-using B3.AppKit;
-using B3.CoreKit;
+using TELTATRO.AppKit;
+using TELTATRO.CoreKit;
 using B3.FeedbackExplorerMdiEditorApi;
 using B3.InstallFeedbackServerKit;
 using B3.LiveHelpInstallerKit;
 using TELTATRO.LiveHelpServerKit;
-using B3.SqlKit;
+using TELTATRO.SqlKit;
 using System.Windows;
-using B3.WebServiceKit;
+using TELTATRO.WebServiceKit;
 using System.IO;
 using System.Security.Principal;
 using System.Security.AccessControl;
@@ -103,7 +102,7 @@ namespace App.FeedbackServerApp
             {
                 this.UA.ConfirmOK("The Pulse configuration file will now be automatically saved.");
 
-                this.Configuration.FeedbackServerKey = B3.AppKit.Application.Shared.LicenseController.EnteredKey;
+                this.Configuration.FeedbackServerKey = TELTATRO.AppKit.Application.Shared.LicenseController.EnteredKey;
                 this.Configuration.Save();
             }
 
@@ -139,10 +138,10 @@ namespace App.FeedbackServerApp
                 {
                     System.Windows.Application.Current.Shutdown();
                 }
-                if (B3.AppKit.Application.Shared.PrimaryEditor != null)
+                if (TELTATRO.AppKit.Application.Shared.PrimaryEditor != null)
                 {
-                    B3.AppKit.Application.Shared.PrimaryEditor.AutoSavePaneLayout = false;
-                    B3.AppKit.Application.Shared.PrimaryEditor.Close();
+                    TELTATRO.AppKit.Application.Shared.PrimaryEditor.AutoSavePaneLayout = false;
+                    TELTATRO.AppKit.Application.Shared.PrimaryEditor.Close();
                 }
 
                 return;
@@ -154,7 +153,7 @@ namespace App.FeedbackServerApp
         {
             base.OnAfterRootEditorLaunched();
 
-            string feedbackServerWebSite = B3.CoreKit.Registry.TorbeTraSharedLocalMachine.GetString("PulseServerWebSite", null);
+            string feedbackServerWebSite = TELTATRO.CoreKit.Registry.TorbeTraSharedLocalMachine.GetString("PulseServerWebSite", null);
             if (feedbackServerWebSite != null)
             {
                 mConfiguration = new FeedbackServerWebSiteConfiguration(feedbackServerWebSite, "/");
@@ -239,13 +238,13 @@ namespace App.FeedbackServerApp
                 mConfiguration = frmInstall.FeedbackServerWebSiteConfiguration;
                 if ( mConfiguration != null )
                 {
-                    this.mConfiguration.FeedbackServerKey = B3.AppKit.Application.Shared.LicenseController.EnteredKey;
+                    this.mConfiguration.FeedbackServerKey = TELTATRO.AppKit.Application.Shared.LicenseController.EnteredKey;
                     this.mConfiguration.SecretKey = Guid.NewGuid().ToString();
 
                     // set the system mode flag if running inside the framework
-                    if (B3.CoreKit.GlobalVariables.IsTorbeTraMode)
+                    if (TELTATRO.CoreKit.GlobalVariables.IsTorbeTraMode)
                     {
-                        mConfiguration.IsTorbeTraMode = B3.CoreKit.GlobalVariables.IsTorbeTraMode;
+                        mConfiguration.IsTorbeTraMode = TELTATRO.CoreKit.GlobalVariables.IsTorbeTraMode;
                     }
 
                     this.mConfiguration.AppLog = ProductConfiguration.DataPath.ToFileSystemPath();
@@ -393,7 +392,7 @@ namespace App.FeedbackServerApp
                     }
 
                     // clear out current db
-                    string productConfigPath = B3.CoreKit.Registry.TorbeTraSharedLocalMachine.GetString("PulseServerWebSite", null);
+                    string productConfigPath = TELTATRO.CoreKit.Registry.TorbeTraSharedLocalMachine.GetString("PulseServerWebSite", null);
                     LiveHelpServerController c = new LiveHelpServerController(productConfigPath, Configuration.SQLServer, Configuration.DatabaseName, Configuration.SQLUsername, Configuration.SQLPassword, null);
                     c.ClearAllData();
 

@@ -5,8 +5,8 @@ namespace App.FeedbackServer
   using System.ComponentModel;
   using System.Drawing;
   using System.Windows.Forms;
-  using B3.AppKit;
-  using B3.CoreKit;
+  using TELTATRO.AppKit;
+  using TELTATRO.CoreKit;
 
   /// <summary>
   /// Change password dialog used in Security section.

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Windows.Controls.Ribbon;
-using B3.AppKit;
+using TELTATRO.AppKit;
 using App.FeedbackServerApp;
 
 namespace App.FeedbackServer
@@ -17,7 +17,7 @@ namespace App.FeedbackServer
 
       InitializeComponent();
 
-      Initialize<FeedbackServerMdiEditor>(B3.AppKit.Application.Shared, mRibbon, mFormsHost);
+      Initialize<FeedbackServerMdiEditor>(TELTATRO.AppKit.Application.Shared, mRibbon, mFormsHost);
     }
   }
 

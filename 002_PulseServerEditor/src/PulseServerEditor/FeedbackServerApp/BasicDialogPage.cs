@@ -4,12 +4,12 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-using B3.CoreKit;
-using B3.AppKit;
-using B3.SqlKit;
+using TELTATRO.CoreKit;
+using TELTATRO.AppKit;
+using TELTATRO.SqlKit;
 using B3.InstallFeedbackServerKit;
 using TELTATRO.LiveHelpServerKit;
-using B3.WebServiceKit;
+using TELTATRO.WebServiceKit;
 
 using S = Client.Service.FeedbackExplorer;
 using System.Text;

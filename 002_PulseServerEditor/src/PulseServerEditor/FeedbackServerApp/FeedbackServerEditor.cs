@@ -7,11 +7,11 @@ using System.ComponentModel;
 using System.Drawing.Design;
 using System.ServiceProcess;
 
-using B3.CoreKit;
-using B3.AppKit;
+using TELTATRO.CoreKit;
+using TELTATRO.AppKit;
 using TELTATRO.LiveHelpServerKit;
 using B3.InstallFeedbackServerKit;
-using B3.SqlKit;
+using TELTATRO.SqlKit;
 
 namespace App.FeedbackServerApp
 {

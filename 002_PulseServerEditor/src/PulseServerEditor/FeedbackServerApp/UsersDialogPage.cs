@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 
-using B3.AppKit;
-using B3.CoreKit;
+using TELTATRO.AppKit;
+using TELTATRO.CoreKit;
 using TELTATRO.LiveHelpServerKit;
 
 namespace App.FeedbackServerApp

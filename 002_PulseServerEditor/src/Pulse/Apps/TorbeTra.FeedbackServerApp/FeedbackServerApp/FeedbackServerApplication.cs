@@ -1,8 +1,8 @@
 namespace App.FeedbackServerApp
 {
   using System;
-  using B3.AppKit;
-  using B3.CoreKit;
+  using TELTATRO.AppKit;
+  using TELTATRO.CoreKit;
   using TELTATRO.LiveHelpServerKit;
 
   /// <summary>
@@ -69,9 +69,9 @@ namespace App.FeedbackServerApp
     /// </summary>
     public FeedbackServerApplication()
     {
-      B3.CoreKit.Branding.Name = Brand.Torbetra;
-      B3.CoreKit.Branding.Version = BrandVersion.B3_2010;
-      B3.CoreKit.GlobalVariables.ProgramVersion = "V3";
+      TELTATRO.CoreKit.Branding.Name = Brand.Torbetra;
+      TELTATRO.CoreKit.Branding.Version = BrandVersion.B3_2010;
+      TELTATRO.CoreKit.GlobalVariables.ProgramVersion = "V3";
 
       // Set the Trial Expiration Date if Alpha or Beta
       if (this.ReleaseStatus != ReleaseStatus.GoldMaster)
@@ -79,7 +79,7 @@ namespace App.FeedbackServerApp
         this.ExpiresOn = ProductConfiguration.ExpiresOn;
       }
 
-      this.Icon = B3.AppKit.ApplicationResources.Shared.GetSharedIcon(typeof(Resources), "Application.Icon");
+      this.Icon = TELTATRO.AppKit.ApplicationResources.Shared.GetSharedIcon(typeof(Resources), "Application.Icon");
     }
 
     /// <summary>
@@ -138,9 +138,9 @@ namespace App.FeedbackServerApp
       this.LicenseController.KeyVersion = 3.ToString();
       this.LicenseController.TrialVersion = 3;
 
-      if (B3.CoreKit.GlobalVariables.ReleaseStatus != ReleaseStatus.GoldMaster)
+      if (TELTATRO.CoreKit.GlobalVariables.ReleaseStatus != ReleaseStatus.GoldMaster)
       {
-        if (B3.CoreKit.GlobalVariables.ReleaseStatus == ReleaseStatus.Alpha)
+        if (TELTATRO.CoreKit.GlobalVariables.ReleaseStatus == ReleaseStatus.Alpha)
         {
           this.DebugReportUrl = new Url("http://www.vendor-store.example/bugs/submit.aspx?p=Pulse&v=3.3%20Alpha"); 
         }
@@ -158,7 +158,7 @@ namespace App.FeedbackServerApp
         new B3.CheckForUpdatesKit.CheckForUpdatesController(this.RegistryRoot);
 
       this.LicenseController.WizardColorTheme = "#15478b";
-      this.LicenseController.WizardThemePath = new B3.CoreKit.Url("resources:LicenseUI/");
+      this.LicenseController.WizardThemePath = new TELTATRO.CoreKit.Url("resources:LicenseUI/");
     }
   }
 }

@@ -2,7 +2,7 @@ namespace App.FeedbackServerApp
 {
   using System.Drawing;
   using System.Windows.Forms;
-  using B3.AppKit;
+  using TELTATRO.AppKit;
 
   /// <summary>
   /// Command to Import Data from Help System into Pulse Server database

@@ -2,7 +2,7 @@ namespace App.FeedbackServerApp
 {
   using System.Drawing;
   using System.Windows.Forms;
-  using B3.AppKit;
+  using TELTATRO.AppKit;
 
   public enum ServiceRunningState : int
   {
