@@ -313,6 +313,7 @@ namespace App.FeedbackServerApp
                     {
                         DatabaseCreator dbc = new DatabaseCreator
                         {
+                            ServerName = this.Configuration.SQLServer,
                             DatabaseName = this.Configuration.DatabaseName,
                             Username = this.Configuration.SQLUsername,
                             Password = this.Configuration.SQLPassword
