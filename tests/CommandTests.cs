@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using App.FeedbackServer;
 using App.FeedbackServerApp;
@@ -13,6 +11,7 @@ using TELTATRO.CoreKit;
 using TELTATRO.LiveHelpServerKit;
 using TELTATRO.SqlKit;
 using Xunit;
+using static BackEnd.Tests.AdminProgram;
 using static BackEnd.Tests.PulseServerFixture;
 
 namespace BackEnd.Tests
@@ -64,7 +63,7 @@ namespace BackEnd.Tests
                 ((Button)wizard.AcceptButton).PerformClick();
             });
 
-            Start(() => mEditor.Controls.Find("sync_attribute_PulseServerDatabaseName", true).Length > 0);
+            mEditor = AdminProgram.Start(editor => editor.Controls.Find("sync_attribute_PulseServerDatabaseName", true).Length > 0);
 
             Assert.Equal("Installed", found);
             Assert.Equal(site, Registry.TorbeTraSharedLocalMachine.GetString("PulseServerWebSite", null));
@@ -79,7 +78,7 @@ namespace BackEnd.Tests
         [Fact]
         public void SetAdminPasswordChecksAndChangesThePassword()
         {
-            StartOnFixtureSite();
+            mEditor = AdminProgram.StartOnSite(mServer);
             var pulseDB = new PulseDatabaseController(Server, FeedbackDatabase, PulseDatabase, User, Password);
             try
             {
@@ -128,7 +127,7 @@ namespace BackEnd.Tests
             Execute(old, "INSERT INTO UserProfile (Guid, Status, Username, EmailAddress) VALUES (@p0, 0, 'Ben', 'ben@example.test')", user);
             Execute(old, "INSERT INTO Comment (CommentID, TopicID, UserGuid, Username, Subject, Comment, Timestamp, Status) SELECT @p0, MAX(ID), @p1, 'Ben', 'Hi', 'A comment', @p2, 2 FROM Topic", Guid.NewGuid(), user, DateTime.Now);
 
-            StartOnFixtureSite();
+            mEditor = AdminProgram.StartOnSite(mServer);
             WhenShown<SelectServerDatabaseDialog>(dialog =>
             {
                 TextBox[] boxes = dialog.Controls.OfType<TextBox>().ToArray();
@@ -151,7 +150,7 @@ namespace BackEnd.Tests
         [Fact]
         public void BasicPageSqlTestReportsTheConnection()
         {
-            StartOnFixtureSite();
+            mEditor = AdminProgram.StartOnSite(mServer);
             Control server = mEditor.Controls.Find("sync_attribute_PulseServerSQLServer", true)[0];
             var test = (Button)mEditor.Controls.Find("mSQLTest", true)[0];
             test.PerformClick();
@@ -163,50 +162,12 @@ namespace BackEnd.Tests
         [Fact]
         public void UninstallDropsTheConfigurationAndKeepsTheData()
         {
-            StartOnFixtureSite();
+            mEditor = AdminProgram.StartOnSite(mServer);
             CommandRouter.TryInvoke(mEditor, mEditor, new FileUninstallFeedbackServerCommand());
             Assert.Null(mEditor.Configuration);
             Assert.Empty(mEditor.Controls.Find("sync_attribute_PulseServerDatabaseName", true));
             Assert.True(SqlHelpers.DatabaseExists(Server, FeedbackDatabase, User, Password));
             Assert.True(SqlHelpers.DatabaseExists(Server, PulseDatabase, User, Password));
-        }
-
-        private void StartOnFixtureSite()
-        {
-            mServer.CreateController();
-            PulseDatabaseController.ClearShared();
-            Start(() => mEditor.Controls.Find("mUsersCount", true).FirstOrDefault()?.Text.StartsWith("Count") == true);
-        }
-
-        /// <summary>Starts the program as its host does and waits until it shows what is expected.</summary>
-        private void Start(Func<bool> shown)
-        {
-            new FeedbackServerApplication().StartUpShared();
-            mEditor = MdiEditor.Launch<FeedbackServerMdiEditor>(TELTATRO.AppKit.Application.Shared);
-            mEditor.Shown += delegate { mEditor.CompleteLaunch(); };
-            mEditor.Show();
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!shown() && watch.Elapsed.TotalSeconds < 60)
-            {
-                System.Windows.Forms.Application.DoEvents();
-                Thread.Sleep(20);
-            }
-        }
-
-        /// <summary>Acts on a dialog of type T once it is shown (also inside a modal loop).</summary>
-        private static void WhenShown<T>(Action<T> act) where T : Form
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += delegate
-            {
-                T form = System.Windows.Forms.Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
-                if (form != null)
-                {
-                    timer.Dispose();
-                    act(form);
-                }
-            };
-            timer.Start();
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using App.FeedbackServerApp;
@@ -22,10 +20,12 @@ namespace BackEnd.Tests
     {
         private const string Server = PulseServerFixture.Server;
         private static readonly string Site = PulseServerFixture.Site;
+        private readonly PulseServerFixture mServer;
         private FeedbackServerMdiEditor mEditor;
 
-        public EditorTests()
+        public EditorTests(PulseServerFixture server)
         {
+            mServer = server;
             // No person answers here: every alert is answered OK / Yes.
             UserAlert.Answer = message => true;
         }
@@ -39,7 +39,7 @@ namespace BackEnd.Tests
         [Fact]
         public void StartsAndShowsTheConfigurationOfTheSite()
         {
-            Start();
+            mEditor = AdminProgram.StartOnSite(mServer);
 
             Assert.Equal(Server, Find<TextBox>("sync_attribute_PulseServerSQLServer").Text);
             Assert.Equal(PulseServerFixture.FeedbackDatabase, Find<TextBox>("sync_attribute_PulseServerDatabaseName").Text);
@@ -67,7 +67,7 @@ namespace BackEnd.Tests
         [Fact]
         public void FileSaveWritesTheConfigurationToTheWebConfig()
         {
-            Start();
+            mEditor = AdminProgram.StartOnSite(mServer);
             var editor = Find<FeedbackServerEditor>();
 
             // What a page binding does with a changed sync_attribute_PulseServerBackupLocation control.
@@ -84,7 +84,7 @@ namespace BackEnd.Tests
         [Fact]
         public void TheTrialIsReportedAsRunning()
         {
-            Start();
+            mEditor = AdminProgram.StartOnSite(mServer);
 
             var license = TELTATRO.AppKit.Application.Shared.LicenseController;
             Assert.False(license.IsActivated);
@@ -92,21 +92,6 @@ namespace BackEnd.Tests
             Assert.InRange(license.TrialDaysLeft, 1, 30);
             var status = mEditor.Controls.OfType<StatusStrip>().Single().Items[0].Text;
             Assert.Equal(string.Format("Trial: {0} days left", license.TrialDaysLeft), status);
-        }
-
-        /// <summary>Starts the program as stubs/WinFormsHost does and waits until the configuration editor shows its pages.</summary>
-        private void Start()
-        {
-            new FeedbackServerApplication().StartUpShared();
-            mEditor = MdiEditor.Launch<FeedbackServerMdiEditor>(TELTATRO.AppKit.Application.Shared);
-            mEditor.Shown += delegate { mEditor.CompleteLaunch(); };
-            mEditor.Show();
-            Stopwatch watch = Stopwatch.StartNew();
-            while (mEditor.Controls.Find("mUsersCount", true).FirstOrDefault()?.Text.StartsWith("Count") != true && watch.Elapsed.TotalSeconds < 60)
-            {
-                System.Windows.Forms.Application.DoEvents();
-                Thread.Sleep(20);
-            }
         }
 
         private T Find<T>(string name) where T : Control

@@ -39,19 +39,6 @@ namespace TELTATRO.LicensingKit
     {
         private bool mCreateDataFile;
         private LicenseDataFile mDataFile;
-        private IUrl mPublicKey;
-        private int mTrialLength;
-        private string mKeyVersion;
-        private int mTrialVersion;
-        private int mTrialDaysLeft;
-        private string mLastActivation;
-        private string mECommercePage;
-        private string mECommerceSubscriptionPage;
-        private IUrl mWizardIcon;
-        private string mRegisterBenefits;
-        private string mTrialLimitations;
-        private string mWizardColorTheme;
-        private IUrl mWizardThemePath;
 
         public LicenseController()
             : this(null, false, null)
@@ -75,39 +62,19 @@ namespace TELTATRO.LicensingKit
         }
 
         /// <summary>The public key that activation codes are signed for.</summary>
-        public IUrl PublicKey
-        {
-            get { return mPublicKey; }
-            set { mPublicKey = value; }
-        }
+        public IUrl PublicKey { get; set; }
 
         /// <summary>Trial length in days.</summary>
-        public int TrialLength
-        {
-            get { return mTrialLength; }
-            set { mTrialLength = value; }
-        }
+        public int TrialLength { get; set; }
 
         /// <summary>Version of the key algorithm.</summary>
-        public string KeyVersion
-        {
-            get { return mKeyVersion; }
-            set { mKeyVersion = value; }
-        }
+        public string KeyVersion { get; set; }
 
         /// <summary>Version of the trial algorithm.</summary>
-        public int TrialVersion
-        {
-            get { return mTrialVersion; }
-            set { mTrialVersion = value; }
-        }
+        public int TrialVersion { get; set; }
 
         /// <summary>Days left in the trial; -1 once it has ended.</summary>
-        public int TrialDaysLeft
-        {
-            get { return mTrialDaysLeft; }
-            protected set { mTrialDaysLeft = value; }
-        }
+        public int TrialDaysLeft { get; protected set; }
 
         /// <summary>The licence data file.</summary>
         public LicenseDataFile DataFile
@@ -116,11 +83,7 @@ namespace TELTATRO.LicensingKit
         }
 
         /// <summary>The activation code received by the last activation, not yet stored in the data file.</summary>
-        public string LastActivation
-        {
-            get { return mLastActivation; }
-            set { mLastActivation = value; }
-        }
+        public string LastActivation { get; set; }
 
         /// <summary>Whether the product is activated.</summary>
         public bool IsActivated
@@ -135,53 +98,25 @@ namespace TELTATRO.LicensingKit
         }
 
         /// <summary>The page to buy the product.</summary>
-        public string ECommercePage
-        {
-            get { return mECommercePage; }
-            set { mECommercePage = value; }
-        }
+        public string ECommercePage { get; set; }
 
         /// <summary>The page to buy a subscription.</summary>
-        public string ECommerceSubscriptionPage
-        {
-            get { return mECommerceSubscriptionPage; }
-            set { mECommerceSubscriptionPage = value; }
-        }
+        public string ECommerceSubscriptionPage { get; set; }
 
         /// <summary>Icon of the activation wizard.</summary>
-        public IUrl WizardIcon
-        {
-            get { return mWizardIcon; }
-            set { mWizardIcon = value; }
-        }
+        public IUrl WizardIcon { get; set; }
 
         /// <summary>Text of the wizard: what registering brings.</summary>
-        public string RegisterBenefits
-        {
-            get { return mRegisterBenefits; }
-            set { mRegisterBenefits = value; }
-        }
+        public string RegisterBenefits { get; set; }
 
         /// <summary>Text of the wizard: what the trial lacks.</summary>
-        public string TrialLimitations
-        {
-            get { return mTrialLimitations; }
-            set { mTrialLimitations = value; }
-        }
+        public string TrialLimitations { get; set; }
 
         /// <summary>Colour of the wizard, e.g. "#15478b".</summary>
-        public string WizardColorTheme
-        {
-            get { return mWizardColorTheme; }
-            set { mWizardColorTheme = value; }
-        }
+        public string WizardColorTheme { get; set; }
 
         /// <summary>Folder of the wizard's theme files.</summary>
-        public IUrl WizardThemePath
-        {
-            get { return mWizardThemePath; }
-            set { mWizardThemePath = value; }
-        }
+        public IUrl WizardThemePath { get; set; }
         #endregion
 
         #region Data file
@@ -398,7 +333,6 @@ namespace TELTATRO.LicensingKit
 
         private Url mSourceUrl;
         private string mActivationCodeXml = string.Empty;
-        private int? mTrialExtensionLength;
         private string mKey;
         private DateTime mTrialStarted = DateTime.MinValue;
 
@@ -456,11 +390,7 @@ namespace TELTATRO.LicensingKit
         /// Trial length granted by a trial extension; null for none. An extension comes with a verified extension
         /// code, so it is held for this run only and never read back from the file.
         /// </summary>
-        public int? TrialExtensionLength
-        {
-            get { return mTrialExtensionLength; }
-            set { mTrialExtensionLength = value; }
-        }
+        public int? TrialExtensionLength { get; set; }
 
         /// <summary>The key the user entered; null when none.</summary>
         internal string Key
