@@ -42,6 +42,7 @@ namespace BackEnd.Tests
             {
                 Directory.Delete(Site, true);
             }
+            FeedbackServerWebSite.CopyTo(Site);
             var configuration = new FeedbackServerWebSiteConfiguration(Site, "/")
             {
                 SQLServer = Server,

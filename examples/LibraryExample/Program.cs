@@ -19,7 +19,7 @@ namespace LibraryExample
     ///   LibraryExample SITE URL [Type.]Method [ARGUMENT ...]
     /// Type is LiveHelpServerController (default), LiveHelpServerLicenseController or PulseDatabaseController.
     ///   LibraryExample SITE URL Install SQLSERVER FEEDBACKDB PULSEDB USER PASSWORD
-    /// creates the two databases with the installer classes and writes the site's configuration.
+    /// creates the two databases with the installer classes and the web site folder with its configuration.
     /// </summary>
     public static class Program
     {
@@ -74,6 +74,7 @@ namespace LibraryExample
         {
             new DatabaseCreator { ServerName = server, DatabaseName = feedbackDatabase, Username = user, Password = password }.Install();
             new PulseDatabaseCreator { ServerName = server, DatabaseName = pulseDatabase, SqlUsername = user, SqlPassword = password }.Install();
+            FeedbackServerWebSite.CopyTo(site);
             var config = new FeedbackServerWebSiteConfiguration(site, "/");
             config.SQLServer = server;
             config.DatabaseName = feedbackDatabase;
@@ -83,7 +84,7 @@ namespace LibraryExample
             config.PulseServer = url;
             config.SecretKey = Guid.NewGuid().ToString();
             config.Save();
-            Console.WriteLine("Installed {0} and {1}; configuration {2}", feedbackDatabase, pulseDatabase, config.FilePath);
+            Console.WriteLine("Installed {0} and {1}; web site {2}", feedbackDatabase, pulseDatabase, site);
         }
 
         /// <summary>Turns a command-line value into a parameter: lists are comma separated, a user profile is

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
-using System.IO;
 using System.Windows.Forms;
 using B3.LiveHelpInstallerKit;
 using TELTATRO.AppKit;
@@ -104,7 +103,7 @@ namespace B3.InstallFeedbackServerKit
             }
 
             string webSite = mWebSite.Text.Trim();
-            Directory.CreateDirectory(webSite);
+            FeedbackServerWebSite.CopyTo(webSite);
             FeedbackServerWebSiteConfiguration configuration = new FeedbackServerWebSiteConfiguration(webSite, "/");
             configuration.SQLServer = server;
             configuration.SQLUsername = username;

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="TELTATRO.LiveHelpServerKit.FeedbackExplorerService, TELTATRO.LiveHelpServerKit" %>
