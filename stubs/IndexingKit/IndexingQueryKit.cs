@@ -30,21 +30,16 @@ namespace TELTATRO.IndexingQueryKit
             Open,
             Close,
         }
-
-        private string mText;
         private TokenKind mKind;
 
         internal Token(TokenKind kind, string text)
         {
             mKind = kind;
-            mText = text;
+            Text = text;
         }
 
         /// <summary>The text of the token as written in the query.</summary>
-        public string Text
-        {
-            get { return mText; }
-        }
+        public string Text { get; private set; }
 
         internal TokenKind Kind
         {
@@ -55,19 +50,15 @@ namespace TELTATRO.IndexingQueryKit
     /// <summary>A node of a parsed query: a word, a phrase or an operator over its child nodes.</summary>
     public class Node
     {
-        private Token mToken;
         private List<Node> mChildren = new List<Node>();
 
         internal Node(Token token)
         {
-            mToken = token;
+            Token = token;
         }
 
         /// <summary>The token of the node (for a word node, the word).</summary>
-        public Token Token
-        {
-            get { return mToken; }
-        }
+        public Token Token { get; private set; }
 
         internal List<Node> Children
         {

@@ -190,92 +190,56 @@ namespace TELTATRO.TaskSchedulerKit
     /// <summary>Runs a task every DaysInterval days.</summary>
     public class DailyTrigger : StartableTrigger
     {
-        private short mDaysInterval;
-
         internal DailyTrigger(short daysInterval)
         {
-            mDaysInterval = daysInterval;
+            DaysInterval = daysInterval;
         }
 
-        public short DaysInterval
-        {
-            get { return mDaysInterval; }
-        }
+        public short DaysInterval { get; private set; }
     }
 
     /// <summary>Runs a task on WeekDays, every WeeksInterval weeks.</summary>
     public class WeeklyTrigger : StartableTrigger
     {
-        private DaysOfTheWeek mWeekDays;
-        private short mWeeksInterval;
-
         internal WeeklyTrigger(DaysOfTheWeek weekDays, short weeksInterval)
         {
-            mWeekDays = weekDays;
-            mWeeksInterval = weeksInterval;
+            WeekDays = weekDays;
+            WeeksInterval = weeksInterval;
         }
 
-        public DaysOfTheWeek WeekDays
-        {
-            get { return mWeekDays; }
-        }
+        public DaysOfTheWeek WeekDays { get; private set; }
 
-        public short WeeksInterval
-        {
-            get { return mWeeksInterval; }
-        }
+        public short WeeksInterval { get; private set; }
     }
 
     /// <summary>Runs a task on WeekDays of one week (a WhichWeek value) of Months.</summary>
     public class MonthlyDOWTrigger : StartableTrigger
     {
-        private DaysOfTheWeek mWeekDays;
-        private short mWhichWeeks;
-        private MonthsOfTheYear mMonths;
-
         internal MonthlyDOWTrigger(DaysOfTheWeek weekDays, short whichWeeks, MonthsOfTheYear months)
         {
-            mWeekDays = weekDays;
-            mWhichWeeks = whichWeeks;
-            mMonths = months;
+            WeekDays = weekDays;
+            WhichWeeks = whichWeeks;
+            Months = months;
         }
 
-        public DaysOfTheWeek WeekDays
-        {
-            get { return mWeekDays; }
-        }
+        public DaysOfTheWeek WeekDays { get; private set; }
 
-        public short WhichWeeks
-        {
-            get { return mWhichWeeks; }
-        }
+        public short WhichWeeks { get; private set; }
 
-        public MonthsOfTheYear Months
-        {
-            get { return mMonths; }
-        }
+        public MonthsOfTheYear Months { get; private set; }
     }
 
     /// <summary>Runs a task on Days (days of the month) of Months.</summary>
     public class MonthlyTrigger : StartableTrigger
     {
-        private int[] mDays;
-        private MonthsOfTheYear mMonths;
-
         internal MonthlyTrigger(int[] days, MonthsOfTheYear months)
         {
-            mDays = days;
-            mMonths = months;
+            Days = days;
+            Months = months;
         }
 
-        public int[] Days
-        {
-            get { return mDays; }
-        }
+        public int[] Days { get; private set; }
 
-        public MonthsOfTheYear Months
-        {
-            get { return mMonths; }
-        }
+        public MonthsOfTheYear Months { get; private set; }
     }
 }
