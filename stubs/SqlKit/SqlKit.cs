@@ -431,31 +431,13 @@ namespace TELTATRO.SqlKit
         public static int SqlUpdate(string connectionString, string table, Dictionary<string, object> values, string from, string where,
             Dictionary<string, object> parameters)
         {
-            StringBuilder sql = new StringBuilder("UPDATE " + table + " SET ");
-            sql.Append(string.Join(", ", values.Keys.Select(k => string.Format("[{0}] = @set_{0}", k.TrimStart('@')))));
-            if (!string.IsNullOrEmpty(from))
+            string set = string.Join(", ", values.Keys.Select(k => string.Format("[{0}] = @set_{0}", k.TrimStart('@'))));
+            Dictionary<string, object> all = values.ToDictionary(pair => "set_" + pair.Key.TrimStart('@'), pair => pair.Value);
+            foreach (KeyValuePair<string, object> pair in parameters ?? new Dictionary<string, object>())
             {
-                sql.Append(" FROM " + from);
+                all[pair.Key] = pair.Value;
             }
-            if (!string.IsNullOrEmpty(where))
-            {
-                sql.Append(" WHERE " + where);
-            }
-
-            using (DatabaseWrapper db = DatabaseWrapper.FromConnectionString(connectionString))
-            {
-                db.Connect();
-                using (DbCommand cmd = db.CreateCommand())
-                {
-                    cmd.CommandText = sql.ToString();
-                    foreach (KeyValuePair<string, object> pair in values)
-                    {
-                        SqlConnections.AddParameter(cmd, "set_" + pair.Key.TrimStart('@'), pair.Value);
-                    }
-                    AddParameters(cmd, parameters);
-                    return cmd.ExecuteNonQuery();
-                }
-            }
+            return Execute(connectionString, "UPDATE " + table + " SET " + set, from, where, all);
         }
 
         /// <summary>Updates the listed columns (those the table has) from the first row of data.</summary>
@@ -468,22 +450,25 @@ namespace TELTATRO.SqlKit
         /// <summary>DELETE FROM table [FROM from] [WHERE where]; returns the rows affected.</summary>
         public static int SqlDelete(string connectionString, string table, string from, string where, Dictionary<string, object> parameters)
         {
-            StringBuilder sql = new StringBuilder("DELETE FROM " + table);
+            return Execute(connectionString, "DELETE FROM " + table, from, where, parameters);
+        }
+
+        private static int Execute(string connectionString, string statement, string from, string where, Dictionary<string, object> parameters)
+        {
             if (!string.IsNullOrEmpty(from))
             {
-                sql.Append(" FROM " + from);
+                statement += " FROM " + from;
             }
             if (!string.IsNullOrEmpty(where))
             {
-                sql.Append(" WHERE " + where);
+                statement += " WHERE " + where;
             }
-
             using (DatabaseWrapper db = DatabaseWrapper.FromConnectionString(connectionString))
             {
                 db.Connect();
                 using (DbCommand cmd = db.CreateCommand())
                 {
-                    cmd.CommandText = sql.ToString();
+                    cmd.CommandText = statement;
                     AddParameters(cmd, parameters);
                     return cmd.ExecuteNonQuery();
                 }

@@ -33,9 +33,6 @@ namespace TELTATRO.WebServiceKit
             }
         }
 
-        /// <summary>The web.config file.</summary>
-        public string FilePath { get { return mPath; } }
-
         public string LookupAttributeString(string attribute, string defaultValue)
         {
             XmlElement entry = Find(attribute);
