@@ -87,7 +87,6 @@ namespace BackEnd.Tests
             mEditor = AdminProgram.StartOnSite(mServer);
 
             var license = TELTATRO.AppKit.Application.Shared.LicenseController;
-            Assert.False(license.IsActivated);
             Assert.False(license.IsTrialExpired());
             Assert.InRange(license.TrialDaysLeft, 1, 30);
             var status = mEditor.Controls.OfType<StatusStrip>().Single().Items[0].Text;

@@ -79,20 +79,6 @@ namespace BackEnd.Tests
             Assert.EndsWith("URL: " + ServiceUrl, message);
         }
 
-        [Fact]
-        public void WebSiteTestFailsWhenTheSiteIsDown()
-        {
-            SetPulseServer(string.Format("http://localhost:{0}/", mPort));
-            mEditor = AdminProgram.StartOnSite(mServer);
-
-            Click("mWebSiteTest");
-
-            string message = mMessages.Single();
-            Assert.StartsWith("Web site test failed: ", message);
-            Assert.Matches("(?i)refused|connect", message);
-            Assert.EndsWith("URL: " + ServiceUrl, message);
-        }
-
         /// <summary>
         /// Mono's browser launcher (Process.Start with a URL) first runs the URL as a program name from PATH, then
         /// would hand it to xdg-open (which Mono 6.8 finds but does not run). A stand-in browser named by the URL

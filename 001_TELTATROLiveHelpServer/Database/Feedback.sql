@@ -1,9 +1,8 @@
 -- Feedback ("LiveHelp") database schema: tables and seed rows, MariaDB 10.11 reached through the TELTATRO.SqlKit
--- stand-in (stubs/SqlKit, see DESIGN.md).  The installer creates and selects the database (default name
+-- stand-in (stubs/SqlKit).  The installer creates and selects the database (default name
 -- "LiveHelp.lhdb") and runs this script with SqlHelpers.ExecuteScript: batches are separated by lines holding
 -- only GO, and the script names no database.
--- Inferred from the SQL in src (LiveHelpServerController partials, FeedbackConversionController); the evidence
--- per column is in shared/reference/sql.md section (a).
+-- Inferred from the SQL in src (LiveHelpServerController partials, FeedbackConversionController).
 -- Type mapping: uniqueidentifier -> CHAR(36)  (MySqlConnector returns System.Guid for CHAR(36))
 --               bit              -> BOOLEAN   (= TINYINT(1), returned as System.Boolean)
 --               tinyint (read as byte) -> TINYINT UNSIGNED (returned as System.Byte)

@@ -1,9 +1,8 @@
 -- Pulse database schema: tables, stored procedures and seed rows, MariaDB 10.11 reached through the
--- TELTATRO.SqlKit stand-in (stubs/SqlKit, see DESIGN.md).  The installer creates and selects the database and
+-- TELTATRO.SqlKit stand-in (stubs/SqlKit).  The installer creates and selects the database and
 -- runs this script with SqlHelpers.ExecuteScript: batches are separated by lines holding only GO (each procedure
 -- is one batch, so no DELIMITER is needed), and the script names no database.
--- Inferred from src/Server/Data/PulseDatabaseController.cs (+ callers); the evidence per column is in
--- shared/reference/sql.md section (a).  Same type mapping as Feedback.sql:
+-- Inferred from src/Server/Data/PulseDatabaseController.cs (+ callers).  Same type mapping as Feedback.sql:
 -- uniqueidentifier -> CHAR(36), bit -> BOOLEAN, datetime -> DATETIME(3), nvarchar(max) -> LONGTEXT.
 -- Only columns the code touches are declared.  No foreign keys: the code never relies on cascades here
 -- (deletes go through the *_Delete procedures), so the plainest form is PKs + a few lookup indexes.
@@ -78,7 +77,7 @@ CREATE TABLE Feed (
   Name             VARCHAR(1024) NOT NULL,
   DomainSecurityId CHAR(36)      NOT NULL,
   EntityTypeId     CHAR(36)      NOT NULL,
-  a1               CHAR(36)      NULL,            -- written = Id by InsertFeed; suspicious name, see sql.md (e)
+  a1               CHAR(36)      NULL,            -- written = Id by InsertFeed
   ParentFeedId     CHAR(36)      NULL,
   KEY IX_Feed_Parent (ParentFeedId),
   KEY IX_Feed_Name (Name(191))

@@ -130,7 +130,6 @@ namespace TELTATRO.AppKit
         private readonly List<Editor> mContained = new List<Editor>();
         private readonly Timer mIdleTimer = new Timer { Interval = 1000 };
         private readonly ExecContext mExecContext = new ExecContext();
-        private IUrl mHelpSystem;
 
         public bool ReadOnly { get; set; }
 
@@ -158,7 +157,6 @@ namespace TELTATRO.AppKit
         /// <summary>Uses the help system at url for help topics; false if it is not installed.</summary>
         public bool TryLoadHelpSystem(IUrl url)
         {
-            mHelpSystem = url;
             return url.DoesFileExist();
         }
 

@@ -4,9 +4,7 @@ namespace B3.CheckForUpdatesKit
 {
     public class CheckForUpdatesController
     {
-        private readonly string mRegistryRoot;
-
-        /// <param name="registryRoot">The application's registry root, where the checker keeps its state.</param>
-        public CheckForUpdatesController(string registryRoot) { mRegistryRoot = registryRoot; }
+        /// <param name="registryRoot">The application's registry root, where the checker would keep its state.</param>
+        public CheckForUpdatesController(string registryRoot) { }
     }
 }

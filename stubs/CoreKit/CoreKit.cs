@@ -48,9 +48,7 @@ namespace TELTATRO.CoreKit
 
     public class LogEntryException : Exception
     {
-        public LogEntryException(LogEntry entry) : base(entry.Message) { Entry = entry; }
-
-        public LogEntry Entry { get; private set; }
+        public LogEntryException(LogEntry entry) : base(entry.Message) { }
     }
 
     /// <summary>String tables. No translated tables ship, so every lookup gives the built-in text.</summary>
@@ -344,7 +342,7 @@ namespace TELTATRO.CoreKit
     /// <summary>Symmetric encryption of configuration values with a pass-phrase.</summary>
     public static class StringCipher
     {
-        private static readonly byte[] Salt = Encoding.UTF8.GetBytes("TELTATRO.StringCipher");
+        private static readonly byte[] smSalt = Encoding.UTF8.GetBytes("TELTATRO.StringCipher");
 
         public static string Encrypt(string plain, string key)
         {
@@ -368,7 +366,7 @@ namespace TELTATRO.CoreKit
 
         private static Aes Create(string key)
         {
-            var derive = new Rfc2898DeriveBytes(key, Salt, 1000);
+            var derive = new Rfc2898DeriveBytes(key, smSalt, 1000);
             var aes = Aes.Create();
             aes.Key = derive.GetBytes(32);
             aes.IV = derive.GetBytes(16);

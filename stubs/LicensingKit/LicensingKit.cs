@@ -1,11 +1,10 @@
 // Stand-in for the maker's framework TELTATRO.LicensingKit (outside code that cannot be had): the licence
 // controller, its interface and its licence data file. Only the members the project calls.
 //
-// The licence stays in force: the trial runs its days from the first start, activation is always refused (no
-// activation code can be verified here) and no key can be verified (see VerifyLiveHelpKey and
-// TELTATRO.LicensingKeyKit.DsaKeyManager).
+// The licence stays in force: the trial runs its days from the first start, activation is always refused and every
+// key is refused (VerifyLiveHelpKey here, DsaKeyManager.VerifyUserKey for old-style keys): nothing can be verified.
 //
-// Key shapes: an old-style key is Base64 text of a DSA-signed payload (see DsaKeyManager); a new-style key is groups
+// Key shapes: an old-style key is Base64 text of a signed payload (see DsaKeyManager); a new-style key is groups
 // of letters and digits joined by '-', whose first letter tells its kind: 'E' evaluation, 'S' subscription, any
 // other a perpetual key.
 //
@@ -219,12 +218,11 @@ namespace TELTATRO.LicensingKit
         #endregion
 
         #region Keys
-        /// <summary>Whether a key has the old (DSA-signed) shape; such keys are verified by DsaKeyManager.</summary>
+        /// <summary>Whether a key has the old (DSA-signed) shape; such keys are checked by DsaKeyManager.</summary>
         public bool IsOldKeyType(string key)
         {
             byte[] payload;
-            byte[] signature;
-            return DsaKeyManager.TryDecodeKey(key, out payload, out signature);
+            return DsaKeyManager.TryDecodeKey(key, out payload);
         }
 
         /// <summary>
@@ -233,11 +231,9 @@ namespace TELTATRO.LicensingKit
         /// </summary>
         public bool IsEvaluationKey(string key)
         {
-            if (IsOldKeyType(key))
+            byte[] payload;
+            if (DsaKeyManager.TryDecodeKey(key, out payload))
             {
-                byte[] payload;
-                byte[] signature;
-                DsaKeyManager.TryDecodeKey(key, out payload, out signature);
                 return DsaKeyManager.GetPayloadField(payload, "EndDate") != null;
             }
             return GetNewKeyKind(key) == 'E';

@@ -1,6 +1,9 @@
-// Stand-in for the maker's TELTATRO.SqlKit: SQL Server access replaced by MariaDB through MySqlConnector (see DESIGN.md)
-// This file: the command every DatabaseWrapper hands out, and the generic rewrite of T-SQL text into MariaDB text
-// (shared/reference/sql.md section d, rules R01-R14), so that the project's SQL stays as written.
+// Stand-in for the maker's TELTATRO.SqlKit: SQL Server access replaced by MariaDB through MySqlConnector.
+// This file: the command every DatabaseWrapper hands out, and the generic rewrite of T-SQL text into MariaDB text, so
+// that the project's SQL stays as written. The rules: R01 drops ';' before WITH, R02 WITH -> WITH RECURSIVE, R03 drops
+// the dbo schema, R04 DELETE T -> DELETE FROM T, R05/R06 DELETE ... FROM with joins, R07 UPDATE ... FROM, R08 bit
+// compared to 'True'/'False' -> 1/0, R09 '+' on strings -> '||', R10 '{guid}' literals -> 'guid', R11 float -> DOUBLE,
+// R12 @@IDENTITY/SCOPE_IDENTITY(), R13 table-name case, R14 integer AVG.
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,4 +1,4 @@
-// Stand-in for the maker's TELTATRO.SqlKit: SQL Server access replaced by MariaDB through MySqlConnector (see DESIGN.md)
+// Stand-in for the maker's TELTATRO.SqlKit: SQL Server access replaced by MariaDB through MySqlConnector.
 // Server "host\instance" means host; no user name means integrated security (the current OS user over the Unix socket).
 // Every session runs with sql_mode 'MSSQL,STRICT_ALL_TABLES'; command text is rewritten by SqlCommandWrapper.cs.
 using System;
