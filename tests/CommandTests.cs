@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Windows.Forms;
 using App.FeedbackServer;
 using App.FeedbackServerApp;
@@ -73,6 +74,9 @@ namespace BackEnd.Tests
             Assert.Equal("TorbeTraPulseFeedback", mEditor.Controls.Find("sync_attribute_PulseServerDatabaseName", true)[0].Text);
             var pulseDB = new PulseDatabaseController(Server, "TorbeTraPulse", User, Password);
             Assert.NotEqual(Guid.Empty, pulseDB.GetLoginAccountCredentials("PulseAdmin", "pass@word1"));
+            var authentication = new RSACryptoServiceProvider();
+            authentication.ImportCspBlob(Convert.FromBase64String(pulseDB.GetPulseSetting(PulseGuids.smPulseAuthenticationPrivateKey).Setting));
+            Assert.Equal(2048, authentication.KeySize);
         }
 
         [Fact]
@@ -126,6 +130,9 @@ namespace BackEnd.Tests
             Guid user = Guid.NewGuid();
             Execute(old, "INSERT INTO UserProfile (Guid, Status, Username, EmailAddress) VALUES (@p0, 0, 'Ben', 'ben@example.test')", user);
             Execute(old, "INSERT INTO Comment (CommentID, TopicID, UserGuid, Username, Subject, Comment, Timestamp, Status) SELECT @p0, MAX(ID), @p1, 'Ben', 'Hi', 'A comment', @p2, 2 FROM Topic", Guid.NewGuid(), user, DateTime.Now);
+            Guid pending = Guid.NewGuid();
+            Execute(old, "INSERT INTO UserProfile (Guid, Status, Username, EmailAddress) VALUES (@p0, 1, 'Dan', 'dan@example.test')", pending);
+            Execute(old, "INSERT INTO Comment (CommentID, TopicID, UserGuid, Username, Subject, Comment, Timestamp, Status) SELECT @p0, MAX(ID), @p1, 'Dan', 'Hi', 'A pending user''s comment', @p2, 2 FROM Topic", Guid.NewGuid(), pending, DateTime.Now);
 
             mEditor = AdminProgram.StartOnSite(mServer);
             WhenShown<SelectServerDatabaseDialog>(dialog =>
@@ -145,6 +152,7 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { "Old-Guide", "Old-Manual" }, mServer.CreateController().GetHelpSystems().Keys.OrderBy(k => k));
             Assert.True(PulseDatabaseController.Shared.DoesSystemNameExist("Old Manual"));
             Assert.Equal(1L, Convert.ToInt64(Execute(PulseDatabase, "SELECT COUNT(*) FROM Activity WHERE Text = 'A comment' AND Deleted = 0")));
+            Assert.Equal(1L, Convert.ToInt64(Execute(PulseDatabase, "SELECT COUNT(*) FROM Activity WHERE Text = 'A pending user''s comment'")));
         }
 
         [Fact]

@@ -50,9 +50,11 @@ namespace BackEnd.Tests
             Assert.Equal("True", login.DocumentElement.GetAttribute("AllowManagement"));
             Assert.NotNull(login.SelectSingleNode("//Community[@Name='Help Two']"));
 
+            PulseServerFixture.Execute(Feedback, "UPDATE Admin SET EmailSubject = 'Welcome to Help'");
             mController.DeleteCommunity(key);
             Assert.Null(mController.GetHelpSystem(key));
             string other = AddCommunity("Help Three");
+            Assert.Equal("Welcome to Help", PulseServerFixture.Execute(Feedback, "SELECT EmailSubject FROM Admin"));
             mController.DeleteCommunities(new List<string> { other });
             Assert.Null(mController.GetHelpSystem(other));
         }
@@ -67,6 +69,9 @@ namespace BackEnd.Tests
                 Assert.Throws<LiveHelpServerException>(() => mController.AddCommunity("Taken")).Message);
             Assert.Equal("LiveHelpServer Error Code 1",
                 Assert.Throws<LiveHelpServerException>(() => mController.GetCommunitiesLogin("PulseAdmin", "wrong")).Message);
+            PulseDatabaseController.Shared.CreateUser("cleo@example.test", "Cleo", null, "Cleo", "cleo-pass", null, null, null, null, null);
+            Assert.Equal("LiveHelpServer Error Code 1",
+                Assert.Throws<LiveHelpServerException>(() => mController.GetCommunitiesLogin("cleo@example.test", "cleo-pass")).Message);
         }
 
         [Fact]
@@ -113,6 +118,12 @@ namespace BackEnd.Tests
             UserProfile updated = mController.GetUserProfiles("EmailAddress", "anna@example.test").Single();
             Assert.Equal("Anne", updated.GetItem("FirstName"));
             Assert.Equal("False", updated.GetItem("CommentReplyNotification"));
+
+            var moved = new UserProfile(null);
+            moved.Items["EmailAddress"] = "anna@example.org";
+            moved.Items["UILanguageOrder"] = "en";
+            Assert.NotEqual(Guid.Empty, mController.UpdateUserProfile(stored.GetItem("Guid"), moved));
+            Assert.Equal("anna@example.org", mController.GetUserProfile(new Guid(stored.GetItem("Guid"))).GetItem("PendingEmailAddress"));
         }
 
         [Fact]

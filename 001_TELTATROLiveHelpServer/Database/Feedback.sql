@@ -266,7 +266,7 @@ GO
 -- ---------------------------------------------------------------------------------------------
 -- Exactly one Admin row: "UPDATE Admin SET ..." has no WHERE and "SELECT ... FROM Admin" uses ExecuteScalar/first row.
 -- Version >= 4 makes GetProjectSetup() select HelpSystemName.  The e-mail template columns are filled by
--- the code itself (InsertRegistrationEmail / InsertEmailNotifications -> UPDATE Admin ...).
+-- the code itself while they are still NULL (InsertRegistrationEmail / InsertEmailNotifications -> UPDATE Admin ...).
 INSERT INTO Admin (Version, ServerPassword, EnableServerPassword, EmailText, EmailSubject, EmailOptions)
 VALUES (4, NULL, 0, NULL, NULL, NULL);
 GO

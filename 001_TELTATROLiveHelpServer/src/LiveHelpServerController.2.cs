@@ -319,7 +319,7 @@ namespace TELTATRO.LiveHelpServerKit
 						try
 						{
 							HttpWebRequest req = WebRequest.Create(protocallyCorrectUrl.ToString()) as HttpWebRequest;
-							req.GetResponse();
+							req.GetResponse().Close();
 						}
 						catch (WebException webEx)
 						{
@@ -394,7 +394,7 @@ namespace TELTATRO.LiveHelpServerKit
 						try
 						{
 							HttpWebRequest req = WebRequest.Create(protocallyCorrectUrl.ToString()) as HttpWebRequest;
-							req.GetResponse();
+							req.GetResponse().Close();
 						}
 						catch (WebException webEx)
 						{
@@ -470,7 +470,7 @@ namespace TELTATRO.LiveHelpServerKit
 						try
 						{
 							HttpWebRequest req = WebRequest.Create(protocallyCorrectUrl.ToString()) as HttpWebRequest;
-							req.GetResponse();
+							req.GetResponse().Close();
 						}
 						catch (WebException webEx)
 						{
@@ -545,7 +545,7 @@ namespace TELTATRO.LiveHelpServerKit
 						try
 						{
 							HttpWebRequest req = WebRequest.Create(protocallyCorrectUrl.ToString()) as HttpWebRequest;
-							req.GetResponse();
+							req.GetResponse().Close();
 						}
 						catch (WebException webEx)
 						{

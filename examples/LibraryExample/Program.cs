@@ -40,7 +40,8 @@ namespace LibraryExample
             object target = controller;
             if (job.Length == 2)
             {
-                target = job[0] == "PulseDatabaseController" ? PulseDatabaseController.Shared : (object)new LiveHelpServerLicenseController();
+                target = job[0] == "PulseDatabaseController" ? PulseDatabaseController.Shared
+                    : job[0] == "LiveHelpServerLicenseController" ? new LiveHelpServerLicenseController() : (object)controller;
             }
             string[] values = args.Skip(3).ToArray();
             MethodInfo method = target.GetType().GetMethods().First(m => m.Name == job.Last() && m.GetParameters().Length == values.Length

@@ -152,6 +152,10 @@ namespace TELTATRO.LiveHelpServerKit
                 if (currentActivityStreamID == Guid.Empty)
                 {
                     currentActivityStreamID = CreatePulsePage(liveHelpKey, link, title);
+                    if (currentActivityStreamID != Guid.Empty)
+                    {
+                        UpdateTopicPulseID(currentTopicID, currentActivityStreamID);
+                    }
                 }
             }
 
@@ -473,13 +477,13 @@ GROUP BY OperatingSystemStats.OperatingSystem, TotalViewCountTable.TotalViewCoun
                     {
                         while (reader.Read())
                         {
-                            XmlNode osStatNode = rootNode.AddChild("OSStat");
                             string os = reader.GetString(reader.GetOrdinal("OperatingSystem"));
                             int viewCount = reader.GetInt32(reader.GetOrdinal("ViewCount"));
                             double viewPercentage = reader.GetDouble(reader.GetOrdinal("ViewPercentage"));
 
                             if (!string.IsNullOrEmpty(os))
                             {
+                                XmlNode osStatNode = rootNode.AddChild("OSStat");
                                 osStatNode.SetAttributeString("OperatingSystem", os);
                                 osStatNode.SetAttribute("ViewCount", viewCount);
                                 osStatNode.SetAttribute("ViewPercentage", viewPercentage);
@@ -722,11 +726,11 @@ GROUP BY Rating
 
             whereClause = string.Format("TopicID = @TopicID{0}{1}", fromDateClause, toDateClause);
 
-            List<Dictionary<string, object>> rows = SqlHelpers.SqlSelect(this.ConnectionString, "Rating", "AVG(Rating) AS Average", whereClause, wherePairs);
+            List<Dictionary<string, object>> rows = SqlHelpers.SqlSelect(this.ConnectionString, "Rating", "AVG(CAST(Rating as float)) AS Average", whereClause, wherePairs);
 
             if (rows.Count > 0)
             {
-                rating = SqlHelpers.GetValueInt(rows[0], "Average", -1);
+                rating = SqlHelpers.GetValueDouble(rows[0], "Average", -1);
             }
 
             return rating;

@@ -261,7 +261,7 @@ namespace TELTATRO.LiveHelpServerKit
 					}
 					else
 					{
-						account = accounts.Find(delegate(PulseAccountData a) { return a.FeedbackID == commentData.UserGuid.Value; });
+						account = accounts.Find(delegate(PulseAccountData a) { return a.FeedbackID == commentData.UserGuid.Value; }) ?? AnonymousPulseAccount;
 					}
 					
 
@@ -318,7 +318,7 @@ namespace TELTATRO.LiveHelpServerKit
 			foreach(ImportCommentData commentReply in commentReplies)
 			{
 				ImportCommentData parent = null;
-				Guid parentGuid = commentReply.ParentCommentID.Value;
+				Guid parentGuid = commentReply.ParentCommentID.GetValueOrDefault();
 				List<ImportCommentData> stack = new List<ImportCommentData>();
 				stack.Add(commentReply);
 				do
@@ -349,7 +349,7 @@ namespace TELTATRO.LiveHelpServerKit
 				foreach (ImportCommentData comment in stack)
 				if (comment.ParentCommentID != parent.CommentID)
 				{
-				comment.ParentCommentID = parent.CommentID;
+				comment.ParentCommentID = (comment == parent) ? (Guid?)null : parent.CommentID;
 				}
 			}
 		}

@@ -642,7 +642,7 @@ WHERE     (ProjectSetup.LiveHelpKey = @LiveHelpKey) AND
             FeedbackHelpSystem helpSystem = GetHelpSystem(liveHelpKey);
 
             // execute the query
-            PulseActivitySet results = PulseDatabaseController.Shared.GetSystemSearchResults(userId, helpSystem.PulseFeedID.Value, searchQuery, pageSize, pageIndex);
+            PulseActivitySet results = PulseDatabaseController.Shared.GetSystemSearchResults(userId, helpSystem.PulseFeedID.GetValueOrDefault(), searchQuery, pageSize, pageIndex);
 
             // operation for serializing to json
             System.Web.Script.Serialization.JavaScriptSerializer jSerializer = new System.Web.Script.Serialization.JavaScriptSerializer();
@@ -749,11 +749,16 @@ FROM         Admin
         public void ClearData()
         {
             List<FeedbackHelpSystem> systems = GetHelpSystems().Values.ToList();
+            Exception error = null;
             foreach (FeedbackHelpSystem system in systems) {
                 try {
                     DeleteHelpSystem(system);
-                } catch {
+                } catch (Exception ex) {
+                    error = ex;
                 }
+            }
+            if (error != null) {
+                throw error;
             }
         }
 

@@ -99,7 +99,7 @@ namespace TELTATRO.LiveHelpServerKit
             {
                 if (notification == EmailNotification.Registration)
                 {
-                    command.CommandText = "UPDATE Admin SET EmailText = @Body, EmailSubject = @Subject, EmailOptions = @Options";
+                    command.CommandText = "UPDATE Admin SET EmailText = @Body, EmailSubject = @Subject, EmailOptions = @Options WHERE EmailText IS NULL";
                     wrapper.AddWithValue(command, "@Body", emailText);
                     wrapper.AddWithValue(command, "@Subject", emailSubject);
                     wrapper.AddWithValue(command, "@Options", options);
@@ -604,7 +604,7 @@ WHERE (ProjectSetup.LiveHelpKey = @LiveHelpKey)
             html.Append("<p>");
 
             if (!string.IsNullOrEmpty(helpSystemName))
-                html.AppendFormat("{0}: {1} <br />", "Project Name", helpSystemName);
+                html.AppendFormat("{0}: {1} <br />", "Project Name", System.Security.SecurityElement.Escape(helpSystemName));
             html.AppendFormat("{0}: {1:d} <br />", "Date", DateTime.Now);
 
             // Validate options

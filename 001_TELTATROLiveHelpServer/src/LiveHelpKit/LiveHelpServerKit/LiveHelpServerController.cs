@@ -57,8 +57,9 @@ namespace TELTATRO.LiveHelpServerKit
                     {
                         return true;
                     }
-                    TimeSpan span = today.Subtract(lastRun.Value);
-                    return span.TotalDays >= weeklyTrigger.WeeksInterval * 7;
+                    // whole weeks between the Sundays that start the two weeks: every selected day of a due week runs
+                    TimeSpan span = today.Date.AddDays(-(int)today.DayOfWeek).Subtract(lastRun.Value.Date.AddDays(-(int)lastRun.Value.DayOfWeek));
+                    return span.TotalDays == 0 || span.TotalDays >= weeklyTrigger.WeeksInterval * 7;
                 }
             }
             else if (trigger is TaskSchedulerKit.MonthlyDOWTrigger)
@@ -367,14 +368,14 @@ namespace TELTATRO.LiveHelpServerKit
                         totalNoResultSearches += searchCount;
                     }
                 }
-                if(showNoResultReachTop)
+                if(showNoResultSearchTotal)
                 {
                     var para = new TELTATRO.XmlKit.XmlNodeCreator("p");
                     para.AppendInnerXml(String.Format("{0}: {1}", "Searches that produced no results", totalNoResultSearches));
                     body.InnerXml += para.OuterXml;
                 }
                 
-                if (showNoResultSearchTotal && sortedNoResultSearchesList.Count > 0)
+                if (showNoResultReachTop && sortedNoResultSearchesList.Count > 0)
                 {
                     noResultsHeaderSet = true;
                     
@@ -484,7 +485,7 @@ namespace TELTATRO.LiveHelpServerKit
 
             
 
-            if (!showNoResultReachTop && !noResultsHeaderSet && !topSearchesHeaderSet)
+            if (!showNoResultSearchTotal && !noResultsHeaderSet && !topSearchesHeaderSet)
             {
                 var para = new TELTATRO.XmlKit.XmlNodeCreator("p");
                 para.Node.InnerText = "No search data found";

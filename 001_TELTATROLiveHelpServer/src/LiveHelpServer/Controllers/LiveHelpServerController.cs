@@ -705,19 +705,19 @@ WHERE     (LiveHelpKey = @LiveHelpKey)
 						index++;
 						bodyBuilder.Append("<hr />");
 						bodyBuilder.Append("<p>");
-						bodyBuilder.AppendFormat("{0}: {1}", S.Get(12, "Username"), username);
+						bodyBuilder.AppendFormat("{0}: {1}", S.Get(12, "Username"), HttpUtility.HtmlEncode(username));
 						bodyBuilder.Append("<br />");
 
 						bodyBuilder.AppendFormat("{0}: {1}", S.Get(13, "Date"), timestamp);
 						bodyBuilder.Append("<br />");
 
-						bodyBuilder.AppendFormat("{0}: {1}", S.Get(14, "Subject"), subjectText);
+						bodyBuilder.AppendFormat("{0}: {1}", S.Get(14, "Subject"), HttpUtility.HtmlEncode(subjectText));
 						bodyBuilder.Append("<br />");
 
-						bodyBuilder.AppendFormat("{0}: {1}", S.Get(15, "Topic"), topicTitle);
+						bodyBuilder.AppendFormat("{0}: {1}", S.Get(15, "Topic"), HttpUtility.HtmlEncode(topicTitle));
 						bodyBuilder.Append("<br />");
 
-						bodyBuilder.AppendFormat("{0}: {1}", S.Get(16, "Comment"), commentText);
+						bodyBuilder.AppendFormat("{0}: {1}", S.Get(16, "Comment"), HttpUtility.HtmlEncode(commentText));
 						bodyBuilder.Append("</p>");
 					}
 				}

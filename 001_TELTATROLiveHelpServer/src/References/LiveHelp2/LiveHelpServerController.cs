@@ -679,7 +679,7 @@ WHERE     (ProjectSetup.LiveHelpKey = @LiveHelpKey)
                 userProfile.Items.Add("PendingEmailAddress", userProfile.Items["EmailAddress"]);
 
                 Guid pendingGuid = Guid.NewGuid();
-                userProfile.Items.Add("Guid", Guid.NewGuid().ToString());
+                userProfile.Items.Add("Guid", existing.Items["Guid"]);
                 userProfile.Items.Add("PendingGuid", pendingGuid.ToString());
                 userProfile.Items.Add("SecretGuid", Guid.NewGuid().ToString());
                 userProfile.Items.Add("Status", ((int)UserProfileStatus.PendingActivation).ToString());

@@ -1139,6 +1139,10 @@ INSERT into [ActivityDelivery] (Id, ActivityId, FeedFilterId, IsPrimary, Sequenc
 			}
 
 			Dictionary<string, object> loginInfo = GetLoginStatus(loginId);
+			if (loginInfo.Count == 0)
+			{
+				return Guid.Empty;
+			}
 			bool disabled = (bool)loginInfo["Deleted"];
 			bool deleted = (bool)loginInfo["Disabled"];
 			Guid accountId = (Guid)loginInfo["AccountId"];
@@ -1511,7 +1515,7 @@ INSERT into [ActivityDelivery] (Id, ActivityId, FeedFilterId, IsPrimary, Sequenc
 
 		public static void GenerateAuthenticationKeys(out string publicKey, out string privateKey)
 		{
-			using (RSACryptoServiceProvider rsaCsp = new RSACryptoServiceProvider())
+			using (RSACryptoServiceProvider rsaCsp = new RSACryptoServiceProvider(2048))
 			{
 				byte[] publicKeyBlob = rsaCsp.ExportCspBlob(false);
 				byte[] privateKeyBlob = rsaCsp.ExportCspBlob(true);

@@ -55,8 +55,7 @@ namespace TELTATRO.LiveHelpServerKit
                 else
                 {
                     int p = 25;
-                    int.TryParse(port, out p);
-                    return p;
+                    return int.TryParse(port, out p) ? p : 25;
                 }
             }
         }

@@ -270,8 +270,9 @@ namespace App.FeedbackServerApp
 								}
 							}
 						}
-						catch
+						catch (Exception ex)
 						{
+							UA.ReportException(string.Format("Unable to start {0}: {1}", info.WindowsServiceName, ex.Message));
 						}
 					}
 				}

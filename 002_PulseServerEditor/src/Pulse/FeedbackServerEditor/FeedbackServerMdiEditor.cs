@@ -303,6 +303,7 @@ namespace App.FeedbackServerApp
                 return true;
             }
 
+            Exception uninstallError = null;
             using (ThreadProgressDialog dlg = new ThreadProgressDialog())
             {
                 dlg.InitLocalizedStrings();
@@ -329,12 +330,20 @@ namespace App.FeedbackServerApp
                         };
                         dbcp.Uninstall(true);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        uninstallError = ex;
+                    }
                 };
                
                 dlg.Run(this);
             }
-           
+
+            if (uninstallError != null)
+            {
+                UA.ReportException(String.Format("{0}: {1}", "Unable to uninstall TorbeTra Pulse", uninstallError.Message));
+                return true;
+            }
 
             this.Configuration = null;
             this.CloseAllContainedEditors(null);
