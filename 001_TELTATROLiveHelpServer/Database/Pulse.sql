@@ -2,7 +2,7 @@
 -- TELTATRO.SqlKit stand-in (stubs/SqlKit).  The installer creates and selects the database and
 -- runs this script with SqlHelpers.ExecuteScript: batches are separated by lines holding only GO (each procedure
 -- is one batch, so no DELIMITER is needed), and the script names no database.
--- Inferred from src/Server/Data/PulseDatabaseController.cs (+ callers).  Same type mapping as Feedback.sql:
+-- Inferred from src/LiveHelpServerKit/PulseDatabaseController.cs (+ callers).  Same type mapping as Feedback.sql:
 -- uniqueidentifier -> CHAR(36), bit -> BOOLEAN, datetime -> DATETIME(3), nvarchar(max) -> LONGTEXT.
 -- Only columns the code touches are declared.  No foreign keys: the code never relies on cascades here
 -- (deletes go through the *_Delete procedures), so the plainest form is PKs + a few lookup indexes.

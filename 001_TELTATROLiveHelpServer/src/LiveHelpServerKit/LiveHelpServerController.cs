@@ -1,673 +1,839 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Common;
-using System.Globalization;
-using System.Net;
-using System.Text;
-using System.Text.RegularExpressions;
-using System.Xml;
-using System.Xml.Serialization;
-using System.Data;
 using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
 using System.Net.Mail;
-using System.Net.Mime;
-
+using System.Security.Cryptography;
+using System.Text;
+using System.Web;
 using TELTATRO.CoreKit;
-using TELTATRO.LicensingKit;
-using TELTATRO.LicensingKeyKit;
 using TELTATRO.LiveHelpCommonKit;
 using TELTATRO.LiveHelpKeyGeneratorKit;
 using TELTATRO.LiveHelpKeyKit;
 using TELTATRO.SqlKit;
-using TELTATRO.TaskSchedulerKit;
-using TELTATRO.XmlKit;
-using TELTATRO.IndexingKit;
-using TELTATRO.IndexingQueryKit;
 using TELTATRO.WebServiceKit;
+using TELTATRO.XmlKit;
+using System.Xml;
+using System.Net;
+using System.Data.Common;
 
 namespace TELTATRO.LiveHelpServerKit
 {
-    public partial class LiveHelpServerController: Controller
+    public partial class LiveHelpServerController : Controller
     {
-        private bool DoesUserExist(Guid guid)
-        {
-            Object obj = null;
-            Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-            dbValues.Add("Guid", guid);
-            List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "UserProfile", "Guid", "Guid = @Guid", dbValues);
-            if (list.Count > 0)
-            {
-                obj = list[0]["Guid"];
-            }
-            return obj != null;
-        }
+		private string mMailSender = "PulseRegistration@pulse-mail.example";
+		private string mMailHost = "localhost";
+		private int mVersion = -1;
 
-        private Guid GetGuid(String emailAddress)
+        public static LiveHelpServerController Current
         {
-            Guid guid = Guid.Empty;
-            Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-            dbValues.Add("EmailAddress", emailAddress);
-            List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "UserProfile", "Guid", "EmailAddress = @EmailAddress", dbValues);
-            if (list.Count > 0)
+            get
             {
-                guid = (Guid) list[0]["Guid"];
-            }
-            return guid;
-        }
-
-        private int GetTopicID(String liveHelpKey, String topicPath, out String topicTitle)
-        {
-            int topicId = 0;
-            topicTitle = null;
-
-            using (DatabaseWrapper db = new DatabaseWrapper(mServer, mDatabase, mUsername, mPassword))
-            {
-                db.Connect();
-                using (DbCommand dbCommand = db.CreateCommand())
+                if (smCurrent == null)
                 {
-                    dbCommand.CommandText =
-@"
-SELECT     Topic.ID, Topic.TopicTitle
-FROM         Topic INNER JOIN
-                      ProjectSetup ON Topic.ProjectSetupID = ProjectSetup.ID
-WHERE     (ProjectSetup.LiveHelpKey = @LiveHelpKey) AND (Topic.TopicPath = @TopicPath)
-";
+                    smCurrent = new LiveHelpServerController();
+                }
+                return smCurrent;
+            }
+        }
 
-                    db.AddWithValue(dbCommand, "@LiveHelpKey", liveHelpKey);
-                    db.AddWithValue(dbCommand, "@TopicPath", topicPath);
+		public LiveHelpServerController(): this((string)null)
+		{
+		}
 
-                    using (DbDataReader dbr = dbCommand.ExecuteReader())
+		public LiveHelpServerController(string website) : base()
+		{
+			Initialize (website);
+		}
+
+		public LiveHelpServerController(string server, string database, string username, string password, IUrl emailWebsite): this(null, server, database, username, password, emailWebsite)
+		{ 
+		}
+
+        public LiveHelpServerController(string website, string server, string database, string username, string password, IUrl emailWebsite)
+            : this(website)
+        {
+            mServer = server;
+            mDatabase = database;
+            mUsername = username;
+            mPassword = password;
+			if (emailWebsite != null)
+			{
+				mEmailWebsite = emailWebsite;
+			}
+        }
+
+		private void Initialize(string website)
+		{
+			if (GlobalVariables.IsTorbeTraMode)
+			{
+				website = "LiveHelp";
+            }
+			mWebsite = website;
+			mConfiguration = new FeedbackServerWebSiteConfiguration(mWebsite, "/");
+			mServer = mConfiguration.SQLServer;
+			mDatabase = "LiveHelp.lhdb";
+			if (!string.IsNullOrEmpty(mConfiguration.DatabaseName))
+			{
+				mDatabase = mConfiguration.DatabaseName;
+			}
+			mUsername = mConfiguration.SQLUsername;
+			mPassword = mConfiguration.SQLPassword;
+			if (!string.IsNullOrEmpty(mConfiguration.SmtpServer))
+			{
+				mMailHost = mConfiguration.SmtpServer;
+			}
+			if (!string.IsNullOrEmpty(mConfiguration.SmtpUserName))
+			{
+				mMailUsername = mConfiguration.SmtpUserName;
+			}
+			if (!string.IsNullOrEmpty(mConfiguration.SmtpPassword))
+			{
+				mMailPassword = mConfiguration.SmtpPassword;
+			}
+			if (!string.IsNullOrEmpty(mConfiguration.SmtpFromAddress))
+			{
+				mMailSender = mConfiguration.SmtpFromAddress;
+			}
+			if (!string.IsNullOrEmpty(mConfiguration.PulseServer))
+			{
+				mPulseServer = mConfiguration.PulseServer;
+			}
+			if (WebApplication.Shared != null)
+			{
+				mEmailWebsite = WebApplication.Shared.RequestUrl.ToFolder();
+			}
+			mIsTorbeTraFeedbackServer = mConfiguration.IsTorbeTraMode;
+		}
+
+		 public bool GetPulseServerActivated()
+		 {
+		 	XmlDocument document = this.GetPulseConfiguration();
+		 	PulseConfigurationWrapper wrapper = new PulseConfigurationWrapper(document);
+		 	bool flag = wrapper.IsInTrial && !wrapper.TrialStatus;
+		 	bool flag2 = (wrapper.IsSubscriptionType && wrapper.SubscriptionKeyStatus) && wrapper.ActivationStatus;
+		 	bool activationStatus = wrapper.ActivationStatus;
+		 	if (!flag && !flag2)
+		 	{
+		 		return activationStatus;
+		 	}
+		 	return true;
+		 }
+
+         public XmlDocument GetCommunitiesLogin(string username, string password)
+         {
+             Guid loginId = PulseDatabaseController.Shared.GetLoginAccountCredentials(username, password);
+             if (loginId == Guid.Empty)
+             {
+                 throw new LiveHelpServerException("LiveHelpServer Error Code 1");
+             }
+             bool isAdmin = PulseDatabaseController.Shared.IsLoginInAdminGroup(loginId);
+             if (!isAdmin && PulseDatabaseController.Shared.IsLoginInCustomerGroup(loginId))
+             {
+                 throw new LiveHelpServerException("LiveHelpServer Error Code 2");
+             }
+             // get our list
+             var communities = GetPulseCommunities();
+             XmlNodeWrapper.SetAttribute(communities.DocumentElement, "AllowManagement", isAdmin);
+             return communities;
+         }
+ 
+         private XmlDocument GetPulseCommunities()
+         {
+             XmlDocument xml = new XmlDocument();
+             xml.InnerXml = "<Communities />";
+             XmlNode root = xml.DocumentElement;
+ 
+             Dictionary<string, FeedbackHelpSystem> helpSystems = this.GetHelpSystems();
+             List<Tuple<string, string>> helpSystemsList = new List<Tuple<string, string>>();
+             string helpSystemName, helpSystemLiveHelpKey;
+             foreach (KeyValuePair<string, FeedbackHelpSystem> item in helpSystems)
+             {
+                 helpSystemName = (string.IsNullOrEmpty(item.Value.HelpSystemName)) ? FeedbackHelpSystem.GetDefaultSystemName(item.Value.LiveHelpID.ToString()) : item.Value.HelpSystemName;
+                 helpSystemLiveHelpKey = item.Value.LiveHelpKey;
+                 helpSystemsList.Add(new Tuple<string, string>(helpSystemName, helpSystemLiveHelpKey));
+             }
+ 
+             helpSystemsList.Sort(new Comparison<Tuple<string, string>>((a, b) => { return a.Item1.CompareTo(b.Item1); }));
+ 
+             XmlNode systemNode;
+             foreach (Tuple<string, string> item in helpSystemsList)
+             {
+                 systemNode = root.AddChild("Community");
+                 systemNode.SetAttributeString("Name", item.Item1);
+                 systemNode.SetAttributeString("Key", item.Item2);
+             }
+ 
+             return xml;
+         }
+ 
+         public XmlDocument AddCommunity(string communityName)
+         {
+             if (string.IsNullOrEmpty(communityName))
+             {
+                throw new LiveHelpServerException("The community name provided is empty. Please enter a community name.");
+             }
+             if (PulseDatabaseController.Shared.DoesSystemNameExist(communityName))
+             {
+                 throw new LiveHelpServerException(string.Format("A system with the name '{0}' already exists. Please enter a unique name.", communityName));
+             }
+             string key = GenerateLiveHelpKey();
+             int id = AcquireProjectSetupID(key);
+             Dictionary<string, object> values = new Dictionary<string, object>();
+             values.Add("HelpSystemName", communityName);
+             Dictionary<string, object> where = new Dictionary<string, object>();
+             where.Add("ID", id);
+             SqlHelpers.SqlUpdate(ConnectionString, "ProjectSetup", values, null, "ID = @ID", where);
+             FeedbackHelpSystem helpSystem = new FeedbackHelpSystem();
+             helpSystem.HelpSystemName = communityName;
+             helpSystem.LiveHelpKey = key;
+             helpSystem.LiveHelpID = id;
+             PulseHelpSystem pulseSystem = PulseDatabaseController.CreatePulseHelpSystem(helpSystem);
+             UpdateProjectSetupPulseFeed(key, pulseSystem.FeedID);
+             return GetPulseCommunities();
+         }
+ 
+         public XmlDocument DeleteCommunity(string liveHelpKey)
+         {
+             FeedbackHelpSystem system = GetHelpSystem(liveHelpKey);
+             if (system == null)
+             {
+                 throw new LiveHelpServerException("This community does not exist on the server.");
+             }
+             DeleteHelpSystem(system);
+             return GetPulseCommunities();
+         }
+
+         public XmlDocument DeleteCommunities(List<string> communities)
+         {
+             if (communities == null)
+             {
+                 return GetPulseCommunities();
+             }
+             FeedbackHelpSystem system;
+             foreach (string liveHelpKey in communities)
+             {
+                 system = GetHelpSystem(liveHelpKey);
+                 if (system != null)
+                 {
+                     try
+                     {
+                         DeleteHelpSystem(system);
+                     }
+                     catch (Exception e)
+                     {
+                         throw new LiveHelpServerException(string.Format("Unable to delete community: {0}", e.Message));
+                     }
+                 }
+             }
+             return GetPulseCommunities();
+         }
+
+
+         private void DeleteHelpSystem(FeedbackHelpSystem helpSystem)
+         {
+             Dictionary<string, object> values = new Dictionary<string, object>();
+             values.Add("LiveHelpKey", helpSystem.LiveHelpKey);
+             SqlHelpers.SqlDelete(ConnectionString, "ProjectSetup", null, "LiveHelpKey = @LiveHelpKey", values);
+             if (helpSystem.PulseFeedID != null)
+             {
+                 List<Guid> feeds = PulseDatabaseController.Shared.ListFeedChildren(helpSystem.PulseFeedID.Value);
+                 foreach (Guid feedId in feeds)
+                 {
+                     PulseDatabaseController.Shared.DeletePage(PulseDatabaseController.Shared.GetPageIDForFeed(feedId));
+                 }
+                 Guid accountId = PulseDatabaseController.Shared.GetAccountIdByFeedId(helpSystem.PulseFeedID.Value);
+                 if (accountId != Guid.Empty)
+                 {
+                    PulseDatabaseController.Shared.DeleteAccount(accountId);
+                 }
+             }
+         }
+ 
+         public XmlDocument RenameCommunity(string liveHelpKey, string newName)
+         {
+             if (string.IsNullOrEmpty(newName))
+             {
+                throw new LiveHelpServerException("The community name provided is empty. Please enter a community name.");
+             }
+             if (PulseDatabaseController.Shared.DoesSystemNameExist(newName))
+             {
+                 throw new LiveHelpServerException(string.Format("A system with the name '{0}' already exists. Please enter a unique name.", newName));
+             }
+             FeedbackHelpSystem system = GetHelpSystem(liveHelpKey);
+             if (system == null)
+             {
+                 throw new LiveHelpServerException("This community does not exist on the server.");
+             }
+             UpdateHelpSystemName(liveHelpKey, newName);
+             if (system.PulseFeedID != null)
+             {
+                 Guid accountId = PulseDatabaseController.Shared.GetAccountIdByFeedId(system.PulseFeedID.Value);
+                 if (accountId != Guid.Empty)
+                 {
+                    PulseDatabaseController.Shared.UpdateSystemName(accountId, newName);
+                    PulseDatabaseController.Shared.UpdateFeedName(system.PulseFeedID.Value, newName);
+                    Guid primaryFilterId = PulseDatabaseController.Shared.GetPrimaryFeedFilter(system.PulseFeedID.Value);
+                    if (primaryFilterId != Guid.Empty)
                     {
-                        if (dbr.Read())
-                        {
-                            DbDataReaderWrapper dbrw = new DbDataReaderWrapper(dbr);
-                            topicId = dbrw.GetInt(dbr.GetOrdinal("ID"));
-                            topicTitle = dbrw.GetString(dbr.GetOrdinal("TopicTitle"));
-                        }
+                        PulseDatabaseController.Shared.UpdateFeedFilterName(primaryFilterId, newName);
                     }
                 }
+             }
+             return GetPulseCommunities();
+         }
+ 
+
+		private void SendSameTopicCommentNotification(string emailAddress, string topicTitle, string username, DateTime timestamp, string subject, string comment)
+		{
+			string body = "";
+			string subjectLine = "[TorbeTra Pulse]: A comment has been added to a topic";
+
+			StringBuilder builder = new StringBuilder();
+			builder.AppendLine("<html>");
+			builder.AppendLine("<body>");
+			builder.Append("<div style='font-family: Verdana; font-size: 12px;'>");
+			builder.Append("<p>");
+			builder.Append(S.Get(71, "A comment has been added to a topic."));
+			builder.Append("</p>");
+			builder.Append("<p>");
+
+			UserProfile userProfile = GetUserProfile(emailAddress);
+			if (userProfile != null)
+			{
+				builder.Append("If you do not want to receive notifications of replies to a comment you have commented "
+					+ "on, please click here:");
+				builder.Append("<br />");
+
+				IUrl protocallyCorrectUrl = null;
+				if (mEmailWebsite.Scheme.Equals("https", StringComparison.InvariantCultureIgnoreCase))
+				{
+					protocallyCorrectUrl = mEmailWebsite;
+				}
+				else
+				{
+					protocallyCorrectUrl = new Url("https:" + mEmailWebsite.ToNoScheme());
+					if (!mIsTorbeTraFeedbackServer)
+					{
+						try
+						{
+							HttpWebRequest req = WebRequest.Create(protocallyCorrectUrl.ToString()) as HttpWebRequest;
+							req.GetResponse().Close();
+						}
+						catch (WebException webEx)
+						{
+							protocallyCorrectUrl = new Url("http:" + mEmailWebsite.ToNoScheme());
+						}
+					}
+				}
+				string link = string.Format("{0}?Guid={1}", protocallyCorrectUrl.AddFile("Unsubscribe.aspx"), StringHelpers.EscapeDataString(userProfile.GetItem("Guid")));
+				builder.AppendFormat("<a href=\"{0}\">{1}</a>", link, "Unsubscribe");
+			}
+			else
+			{
+				builder.Append(S.Get(58, "To change your notification preferences, open the Help system and click the \"Edit User Profile\" button."));
+			}
+
+			builder.Append("</p>");
+			builder.Append("<p>");
+			builder.AppendFormat("{0}: {1}", S.Get(12, "Username"), HttpUtility.HtmlEncode(username));
+			builder.Append("<br />");
+			builder.AppendFormat("{0}: {1}", S.Get(13, "Date"), HttpUtility.HtmlEncode(timestamp.ToString()));
+			builder.Append("<br />");
+			builder.AppendFormat("{0}: {1}", S.Get(14, "Subject"), HttpUtility.HtmlEncode(subject));
+			builder.Append("<br />");
+            builder.Append("<br />");
+            builder.AppendFormat("{0}: {1}", S.Get(15, "Topic"), HttpUtility.HtmlEncode(topicTitle));
+			builder.Append("<br />");
+            builder.AppendFormat("{0}: {1}", S.Get(16, "Comment"), HttpUtility.HtmlEncode(comment));
+			builder.Append("</p>");
+			builder.Append("</div>");
+			builder.AppendLine("</body>");
+			builder.AppendLine("</html>");
+			body = builder.ToString();
+
+            TrySendEmail(mMailSender, emailAddress, subjectLine, body);
+		}
+
+        private void SendSameTopicCommentNotification1(string tid, string liveHelpKey, string topicTitle, string emailAddress, string username, DateTime timestamp, string subject, string comment, Guid commentID)
+		{
+            Dictionary<string, string> list = GetEmailNotification(liveHelpKey, EmailNotification.ReplyCommenter);
+            string bodyHTML = string.Empty;
+            string subjectLine = string.Empty;
+            list.TryGetValue("EmailText", out bodyHTML);
+            list.TryGetValue("EmailSubject", out subjectLine);
+
+            if (String.IsNullOrEmpty(bodyHTML) || String.IsNullOrEmpty(subjectLine))
+            {
+                SendSameTopicCommentNotification(emailAddress, topicTitle, username, timestamp, subject, comment);
+                return;
             }
 
-            return topicId;
-        }
+            string helpSystemName = GetHelpSystemName(liveHelpKey);
 
-        private int GetProjectSetupID(String liveHelpKey)
-        {
-            int projectSetupId = 0;
+            StringBuilder builder = new StringBuilder(bodyHTML);
+            string body = "";
+            string subjectLineFormat = String.Format("[{0}]: {1}", "TorbeTra Pulse", subjectLine.Replace("|SUBJECT_TOPIC_TITLE|", topicTitle).Replace("|SUBJECT_HELP_SYSTEM_NAME|", !String.IsNullOrEmpty(helpSystemName) ? helpSystemName : String.Empty));
+            
+            builder.Replace("|HELP_SYSTEM_NAME|", !String.IsNullOrEmpty(helpSystemName) ? helpSystemName : String.Empty);
 
-            using (DatabaseWrapper db = new DatabaseWrapper(mServer, mDatabase, mUsername, mPassword))
-            {
-                db.Connect();
-                using (DbCommand dbCommand = db.CreateCommand())
+            UserProfile userProfile = GetUserProfile(emailAddress);
+			if (userProfile != null)
+			{
+				IUrl protocallyCorrectUrl = null;
+				if (mEmailWebsite.Scheme.Equals("https", StringComparison.InvariantCultureIgnoreCase))
+				{
+					protocallyCorrectUrl = mEmailWebsite;
+				}
+				else
+				{
+					protocallyCorrectUrl = new Url("https:" + mEmailWebsite.ToNoScheme());
+					if (!mIsTorbeTraFeedbackServer)
+					{
+						try
+						{
+							HttpWebRequest req = WebRequest.Create(protocallyCorrectUrl.ToString()) as HttpWebRequest;
+							req.GetResponse().Close();
+						}
+						catch (WebException webEx)
+						{
+							protocallyCorrectUrl = new Url("http:" + mEmailWebsite.ToNoScheme());
+						}
+					}
+				}
+
+                string replyLink;
+                if (!String.IsNullOrEmpty(tid))
                 {
-                    dbCommand.CommandText =
-@"
-SELECT     ID
-FROM         ProjectSetup
-WHERE     (LiveHelpKey = @LiveHelpKey)
-";
-
-                    db.AddWithValue(dbCommand, "@LiveHelpKey", liveHelpKey);
-
-                    using (DbDataReader dbr = dbCommand.ExecuteReader())
-                    {
-                        if (dbr.Read())
-                        {
-                            projectSetupId = dbr.GetInt32(dbr.GetOrdinal("ID"));
-                        }
-                    }
-                }
-            }
-
-            return projectSetupId;
-        }
-
-        private bool GetAnonymousCommentsEnabled(String liveHelpKey)
-        {
-            bool anonymousCommentsEnabled = false;
-            Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-            dbValues.Add("LiveHelpKey", liveHelpKey);
-            List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "ProjectSetup", "AnonymousCommentsEnabled", "LiveHelpKey = @LiveHelpKey", dbValues);
-            if (list.Count > 0)
-            {
-                anonymousCommentsEnabled = SqlHelpers.GetValueBool(list[0], "AnonymousCommentsEnabled", false);
-            }
-            return anonymousCommentsEnabled;
-        }
-
-        private bool GetFilteredCommentsEnabled(String liveHelpKey)
-        {
-            bool filteredCommentsEnabled = true;
-            Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-            dbValues.Add("LiveHelpKey", liveHelpKey);
-            List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "ProjectSetup", "FilteredCommentsEnabled", "LiveHelpKey = @LiveHelpKey", dbValues);
-            if (list.Count > 0)
-            {
-                filteredCommentsEnabled = SqlHelpers.GetValueBool(list[0], "FilteredCommentsEnabled", true);
-            }
-            return filteredCommentsEnabled;
-        }
-
-        private String GetAdminList(String liveHelpKey)
-        {
-            String value = null;
-            Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-            dbValues.Add("LiveHelpKey", liveHelpKey);
-            List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "ProjectSetup", "AdminList", "LiveHelpKey = @LiveHelpKey", dbValues);
-            if (list.Count > 0)
-            {
-                value = SqlHelpers.GetValueString(list[0], "AdminList");
-            }
-            return value;
-        }
-
-        private StringList GetExcludedIPs(String liveHelpKey)
-        {
-            StringList excludedIPs = new StringList();
-            excludedIPs.Delimiters = new char[] { ';' };
-
-            using (DatabaseWrapper db = new DatabaseWrapper(mServer, mDatabase, mUsername, mPassword))
-            {
-                db.Connect();
-                using (DbCommand dbCommand = db.CreateCommand())
-                {
-                    String cmdText = @"
-SELECT     ExcludedIP.IPAddress
-FROM         ExcludedIP INNER JOIN
-                      ProjectSetup ON ExcludedIP.ProjectSetupID = ProjectSetup.ID
-WHERE     (ProjectSetup.LiveHelpKey =  @LiveHelpKey)
-";
-                    db.AddWithValue(dbCommand, "@LiveHelpKey", liveHelpKey);
-
-                    dbCommand.CommandText = cmdText;
-                    using (DbDataReader dbr = dbCommand.ExecuteReader())
-                    {
-                        while (dbr.Read())
-                        {
-                            String ipAddress = SqlHelpers.GetSafeDBValue<string>(dbr["IPAddress"], null);
-                            excludedIPs.Add(ipAddress);
-                        }
-                    }
-                }
-            }
-            return excludedIPs;
-        }
-
-        private bool GetNotificationEnabled(NotificationType notificationType, String liveHelpKey, bool defaultValue)
-        {
-            using (DatabaseWrapper db = new DatabaseWrapper(this.ExecContext, mServer, mDatabase, mUsername, mPassword))
-            {
-                db.Connect();
-                using (DbCommand dbCommand = db.CreateCommand())
-                {
-                    dbCommand.CommandText =
-String.Format(
-@"
-SELECT Notify{0}Enabled
-FROM ProjectSetup
-WHERE LiveHelpKey = @LiveHelpKey
-", notificationType.ToString());
-
-                    db.AddWithValue(dbCommand, "LiveHelpKey", liveHelpKey);
-                    Object oValue = dbCommand.ExecuteScalar();
-                    bool bValue = SqlHelpers.GetSafeDBValue<bool>(oValue, defaultValue);
-
-                    return bValue;
-                }
-            }
-        }
-
-        private void GetProjectSettings(
-            String liveHelpKey,
-            out bool anonymousCommentsEnabled,
-            out bool filteredCommentsEnabled,
-            out bool ratingEnabled,
-            out String reviewerList,
-            out String adminList)
-        {
-            Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-            dbValues.Add("LiveHelpKey", liveHelpKey);
-            List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "ProjectSetup", "AnonymousCommentsEnabled, FilteredCommentsEnabled, RatingEnabled, ReviewerList, AdminList", "LiveHelpKey = @LiveHelpKey", dbValues);
-            if (list.Count > 0)
-            {
-                anonymousCommentsEnabled = SqlHelpers.GetValueBool(list[0], "AnonymousCommentsEnabled", false);
-                filteredCommentsEnabled = SqlHelpers.GetValueBool(list[0], "FilteredCommentsEnabled", true);
-                ratingEnabled = SqlHelpers.GetValueBool(list[0], "RatingEnabled", true);
-                reviewerList = SqlHelpers.GetValueString(list[0], "ReviewerList");
-                adminList = SqlHelpers.GetValueString(list[0], "AdminList");
-            }
-            else
-            {
-                anonymousCommentsEnabled = false;
-                filteredCommentsEnabled = true;
-                ratingEnabled = true;
-                reviewerList = null;
-                adminList = null;
-            }
-        }
-
-        private String GetUsername(Guid guid)
-        {
-            String username = null;
-            Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-            dbValues.Add("Guid", guid.ToString());
-            List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "UserProfile", "Username", "Guid = @Guid", dbValues);
-            if (list.Count > 0)
-            {
-                username = SqlHelpers.GetValueString(list[0], "Username");
-            }
-            return username;
-        }
-
-        public UserProfile GetUserProfile(String emailAddress)
-        {
-            return GetUserProfile("EmailAddress", emailAddress);
-        }
-
-        public UserProfile GetUserProfile(Guid guid)
-        {
-            return GetUserProfile("Guid", guid);
-        }
-
-        private UserProfile GetUserProfile(String columnName, Object value)
-        {
-            UserProfile userProfile = null;
-            Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-            dbValues.Add(columnName, value);
-            List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "UserProfile", "Guid, PendingGuid, SecretGuid, Timestamp, Status, Username, EmailAddress, PendingEmailAddress, UILanguageOrder, CommentReplyNotification, CommentSameTopicNotification, CommentSameHelpSystemNotification, Fields", String.Format("{0} = @{0}", columnName), dbValues);
-            if (list.Count > 0)
-            {
-                userProfile = new UserProfile(null);
-                userProfile.Items["Guid"] = SqlHelpers.GetValueGuid(list[0], "Guid").ToString();
-                userProfile.Items["PendingGuid"] = SqlHelpers.GetValueGuid(list[0], "PendingGuid").ToString();
-                userProfile.Items["SecretGuid"] = SqlHelpers.GetValueGuid(list[0], "SecretGuid").ToString();
-                userProfile.Items["Timestamp"] = SqlHelpers.GetValueDateTime(list[0], "Timestamp").ToString();
-                userProfile.Items["Status"] = SqlHelpers.GetValueInt(list[0], "Status", -1).ToString();
-                userProfile.Items["Username"] = SqlHelpers.GetValueString(list[0], "Username");
-                userProfile.Items["EmailAddress"] = SqlHelpers.GetValueString(list[0], "EmailAddress");
-                userProfile.Items["PendingEmailAddress"] = SqlHelpers.GetValueString(list[0], "PendingEmailAddress");
-                userProfile.Items["UILanguageOrder"] = SqlHelpers.GetValueString(list[0], "UILanguageOrder");
-                userProfile.Items["CommentReplyNotification"] = SqlHelpers.GetValueBool(list[0], "CommentReplyNotification", false).ToString();
-                userProfile.Items["CommentSameTopicNotification"] = SqlHelpers.GetValueBool(list[0], "CommentSameTopicNotification", false).ToString();
-                userProfile.Items["CommentSameHelpSystemNotification"] = SqlHelpers.GetValueBool(list[0], "CommentSameHelpSystemNotification", false).ToString();
-                String fields = SqlHelpers.GetValueString(list[0], "Fields");
-                if (fields != null)
-                {
-                    XmlDocument xmlDoc = new XmlDocument();
-                    xmlDoc.LoadXml(fields);
-                    userProfile.Load(xmlDoc);
-                }
-            }
-            return userProfile;
-        }
-
-        public List<UserProfile> GetUserProfiles(String columnName, Object value)
-        {
-            List<UserProfile> userProfiles = new List<UserProfile>();
-            Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-            dbValues.Add(columnName, value);
-            List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "UserProfile", "Guid, PendingGuid, SecretGuid, Timestamp, Status, Username, EmailAddress, PendingEmailAddress, UILanguageOrder, CommentReplyNotification, CommentSameTopicNotification, CommentSameHelpSystemNotification, Fields", String.Format("{0} = @{0}", columnName), dbValues);
-            if (list.Count > 0)
-            {
-                foreach (Dictionary<String, Object> values in list)
-                {
-                    UserProfile userProfile = new UserProfile(null);
-                    userProfile.Items["Guid"] = SqlHelpers.GetValueGuid(values, "Guid").ToString();
-                    userProfile.Items["PendingGuid"] = SqlHelpers.GetValueGuid(values, "PendingGuid").ToString();
-                    userProfile.Items["SecretGuid"] = SqlHelpers.GetValueGuid(values, "SecretGuid").ToString();
-                    userProfile.Items["Timestamp"] = SqlHelpers.GetValueDateTime(values, "Timestamp").ToString();
-                    userProfile.Items["Status"] = SqlHelpers.GetValueInt(values, "Status", -1).ToString();
-                    userProfile.Items["Username"] = SqlHelpers.GetValueString(values, "Username");
-                    userProfile.Items["EmailAddress"] = SqlHelpers.GetValueString(values, "EmailAddress");
-                    userProfile.Items["PendingEmailAddress"] = SqlHelpers.GetValueString(values, "PendingEmailAddress");
-                    userProfile.Items["UILanguageOrder"] = SqlHelpers.GetValueString(values, "UILanguageOrder");
-                    userProfile.Items["CommentReplyNotification"] = SqlHelpers.GetValueBool(values, "CommentReplyNotification", false).ToString();
-                    userProfile.Items["CommentSameTopicNotification"] = SqlHelpers.GetValueBool(values, "CommentSameTopicNotification", false).ToString();
-                    userProfile.Items["CommentSameHelpSystemNotification"] = SqlHelpers.GetValueBool(values, "CommentSameHelpSystemNotification", false).ToString();
-                    String fields = SqlHelpers.GetValueString(values, "Fields");
-                    if (fields != null)
-                    {
-                        XmlDocument xmlDoc = new XmlDocument();
-                        xmlDoc.LoadXml(fields);
-                        userProfile.Load(xmlDoc);
-                    }
-                    userProfiles.Add(userProfile);
-                }
-
-            }
-            return userProfiles;
-        }
-
-        private List<String> GetUsersForCommentSameTopicNotification(int topicID)
-        {
-            List<String> list = new List<String>();
-            using (DatabaseWrapper db = new DatabaseWrapper(mServer, mDatabase, mUsername, mPassword))
-            {
-                db.Connect();
-                using (DbCommand dbCommand = db.CreateCommand())
-                {
-                    String cmdText = @"
-SELECT DISTINCT UserProfile.EmailAddress
-FROM         Comment INNER JOIN
-                      UserProfile ON Comment.UserGuid = UserProfile.Guid
-WHERE     (Comment.TopicID = @TopicID) AND (UserProfile.CommentSameTopicNotification = @CommentSameTopicNotification)
-";
-                    db.AddWithValue(dbCommand, "@TopicID", topicID);
-                    db.AddWithValue(dbCommand, "@CommentSameTopicNotification", true);
-
-                    dbCommand.CommandText = cmdText;
-                    using (DbDataReader dbr = dbCommand.ExecuteReader())
-                    {
-                        while (dbr.Read())
-                        {
-                            list.Add(SqlHelpers.GetSafeDBValue<string>(dbr["EmailAddress"], null));
-                        }
-                    }
-                }
-            }
-            return list;
-        }
-
-        private List<String> GetUsersForCommentSameHelpSystemNotification(String liveHelpKey)
-        {
-            List<String> list = new List<String>();
-            using (DatabaseWrapper db = new DatabaseWrapper(mServer, mDatabase, mUsername, mPassword))
-            {
-                db.Connect();
-                using (DbCommand dbCommand = db.CreateCommand())
-                {
-                    String cmdText = @"
-SELECT DISTINCT UserProfile.EmailAddress
-FROM         Comment INNER JOIN
-                      Topic ON Comment.TopicID = Topic.ID INNER JOIN
-                      ProjectSetup ON Topic.ProjectSetupID = ProjectSetup.ID INNER JOIN
-                      UserProfile ON Comment.UserGuid = UserProfile.Guid
-WHERE     (ProjectSetup.LiveHelpKey = @LiveHelpKey) AND 
-                      (UserProfile.CommentSameHelpSystemNotification = @CommentSameHelpSystemNotification)
-";
-                    db.AddWithValue(dbCommand, "@LiveHelpKey", liveHelpKey);
-                    db.AddWithValue(dbCommand, "@CommentSameHelpSystemNotification", true);
-
-                    dbCommand.CommandText = cmdText;
-                    using (DbDataReader dbr = dbCommand.ExecuteReader())
-                    {
-                        while (dbr.Read())
-                        {
-                            list.Add(SqlHelpers.GetSafeDBValue<string>(dbr["EmailAddress"], null));
-                        }
-                    }
-                }
-            }
-            return list;
-        }
-
-        private CommentData GetCommentData(Guid commentGuid)
-        {
-            CommentData commentData = new CommentData();
-            using (DatabaseWrapper db = new DatabaseWrapper(mServer, mDatabase, mUsername, mPassword))
-            {
-                db.Connect();
-                using (DbCommand dbCommand = db.CreateCommand())
-                {
-                    String cmdText = @"
-SELECT     ParentCommentID, TopicID, UserGuid, Username, Timestamp, Subject, Comment
-FROM         Comment
-WHERE     (CommentID = @CommentID)
-";
-
-                    db.AddWithValue(dbCommand, "@CommentID", commentGuid);
-
-                    dbCommand.CommandText = cmdText;
-                    using (DbDataReader dbr = dbCommand.ExecuteReader())
-                    {
-                        if (dbr.Read())
-                        {
-                            commentData.ParentCommentID = SqlHelpers.GetSafeDBValue<Guid>(dbr["ParentCommentID"], Guid.Empty);
-                            commentData.TopicID = SqlHelpers.GetSafeDBValue<int>(dbr["TopicID"], -1);
-                            commentData.UserGuid = SqlHelpers.GetSafeDBValue<Guid>(dbr["UserGuid"], Guid.Empty);
-                            commentData.Username = SqlHelpers.GetSafeDBValue<string>(dbr["Username"], null);
-                            commentData.Timestamp = SqlHelpers.GetSafeDBValue<DateTime>(dbr["Timestamp"], DateTime.MinValue);
-                            commentData.Subject = SqlHelpers.GetSafeDBValue<string>(dbr["Subject"], null);
-                            commentData.Comment = SqlHelpers.GetSafeDBValue<string>(dbr["Comment"], null);
-                        }
-                    }
-                }
-            }
-            return commentData;
-        }
-
-        private String GetTopicPath(String tid)
-        {
-            LiveHelpTopicDecryptedId lhtdi = new LiveHelpTopicDecryptedId(tid);
-            return lhtdi.Topic;
-        }
-
-        public String GetLiveHelpKey(String pid)
-        {
-            LiveHelpOutputDecryptedId lhodi = new LiveHelpOutputDecryptedId(pid);
-            return lhodi.Key;
-        }
-
-        private void FillCommentNode(XmlNode commentNode, Dictionary<String, Object> result, bool anonymousCommentsEnabled)
-        {
-            Guid userGuid = SqlHelpers.GetValueGuid(result, "UserGuid");
-            String username = SqlHelpers.GetValueString(result, "Username");
-            Guid commentID = SqlHelpers.GetValueGuid(result, "CommentID");
-            Guid parentCommentID = SqlHelpers.GetValueGuid(result, "ParentCommentID");
-            String subject = SqlHelpers.GetValueString(result, "Subject");
-            DateTime timestamp = SqlHelpers.GetValueDateTime(result, "Timestamp");
-            String comment = SqlHelpers.GetValueString(result, "Comment");
-            CommentStatus commentStatus = (CommentStatus) SqlHelpers.GetValueInt(result, "Status", -1);
-            String tempusername = null;
-
-            comment = comment.Replace("\r\n", " ");
-            comment = comment.Replace("\n", " ");
-
-            if (anonymousCommentsEnabled)
-            {
-                tempusername = username;
-            }
-            else
-            {
-                tempusername = GetUsername(userGuid);
-            }
-
-            XmlNodeWrapper.SetAttributeString(commentNode, "User", tempusername);
-            XmlNodeWrapper.SetAttributeString(commentNode, "Subject", subject);
-            XmlNodeWrapper.SetAttribute(commentNode, "Date", timestamp);
-            XmlNodeWrapper.SetAttributeString(commentNode, "DateUTC", timestamp.ToUniversalTime().ToString(new CultureInfo("en-us")));
-            XmlNodeWrapper.SetAttribute(commentNode, "Status", (Byte) commentStatus);
-            XmlNodeWrapper.SetAttributeString(commentNode, "CommentID", commentID.ToString());
-            if (parentCommentID != Guid.Empty)
-            {
-                XmlNodeWrapper.SetAttributeString(commentNode, "ParentID", parentCommentID.ToString());
-            }
-
-            XmlNode bodyNode = XmlNodeWrapper.AddChild(commentNode, "Body");
-            bodyNode.InnerText = comment;
-        }
-
-        private void FillCommentNode(XmlNode commentNode, DbDataReader dbr, bool anonymousCommentsEnabled)
-        {
-            Guid userGuid = SqlHelpers.GetSafeDBValue<Guid>(dbr["UserGuid"], Guid.Empty);
-            String username = SqlHelpers.GetSafeDBValue<string>(dbr["Username"], null);
-            Guid commentID = SqlHelpers.GetSafeDBValue<Guid>(dbr["CommentID"], Guid.Empty);
-            Guid parentCommentID = SqlHelpers.GetSafeDBValue<Guid>(dbr["ParentCommentID"], Guid.Empty);
-            String subject = SqlHelpers.GetSafeDBValue<string>(dbr["Subject"], null);
-            DateTime timestamp = SqlHelpers.GetSafeDBValue<DateTime>(dbr["Timestamp"], DateTime.MinValue);
-            String comment = SqlHelpers.GetSafeDBValue<string>(dbr["Comment"], null);
-            Byte status = SqlHelpers.GetSafeDBValue<Byte>(dbr["Status"], (Byte)CommentStatus.New);
-            CommentStatus commentStatus = (CommentStatus)status;
-            String tempusername = null;
-
-            comment = comment.Replace("\r\n", " ");
-            comment = comment.Replace("\n", " ");
-
-            if (anonymousCommentsEnabled)
-            {
-                tempusername = username;
-            }
-            else
-            {
-                tempusername = GetUsername(userGuid);
-            }
-
-            XmlNodeWrapper.SetAttributeString(commentNode, "User", tempusername);
-            XmlNodeWrapper.SetAttributeString(commentNode, "Subject", subject);
-            XmlNodeWrapper.SetAttribute(commentNode, "Date", timestamp);
-            XmlNodeWrapper.SetAttributeString(commentNode, "DateUTC", timestamp.ToUniversalTime().ToString(new CultureInfo("en-us")));
-            XmlNodeWrapper.SetAttribute(commentNode, "Status", (Byte)commentStatus);
-            XmlNodeWrapper.SetAttributeString(commentNode, "CommentID", commentID.ToString());
-            if (parentCommentID != Guid.Empty)
-            {
-                XmlNodeWrapper.SetAttributeString(commentNode, "ParentID", parentCommentID.ToString());
-            }
-
-            XmlNode bodyNode = XmlNodeWrapper.AddChild(commentNode, "Body");
-            bodyNode.InnerText = comment;
-        }
-
-        private bool TestExcludeIPAddress(String liveHelpKey, String ipAddress)
-        {
-            List<String> excludedIPs = GetExcludedIPs(liveHelpKey);
-            foreach (String strPattern in excludedIPs)
-            {
-                String pattern = String.Format("^{0}$", Regex.Escape(strPattern));
-                pattern = pattern.Replace("\\*", @"\d{1,3}");
-                if (Regex.IsMatch(ipAddress, pattern))
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        private bool ThrowOnKeyNotActivatedOrInvalid(String liveHelpKey)
-        {
-            // Create a license controller
-            String requestUrl = null;
-            if (WebApplication.Shared != null)
-            {
-                requestUrl = WebApplication.Shared.RequestUrl.ToString();
-            }
-
-            LiveHelpServerLicenseController licenseController =
-                new LiveHelpServerLicenseController(requestUrl, mConfiguration.IsTorbeTraMode);
-
-            // Verify Key
-            bool isNotActivated = false;
-            if (!licenseController.VerifyUserKey(liveHelpKey, out isNotActivated))
-            {
-                throw new LiveHelpServerException(LHSS.InvalidKey, LiveHelpExceptionCode.Error);
-            }
-            else
-            {
-                // If key not activated
-                if (isNotActivated)
-                {
-                    return true;
+                    replyLink = String.Format("{0}?Topic={1}&CommentID={2}&UserID={3}", protocallyCorrectUrl.AddFile("ReplyComment.aspx").ToString(), StringHelpers.EscapeDataString(tid), commentID, StringHelpers.EscapeDataString(userProfile.GetItem("Guid")));
+                    builder.Replace("|REPLY_LINK|", replyLink);
                 }
                 else
                 {
-                    // If it is not Feedback key then do not verify the license
-                    if (!mIsTorbeTraFeedbackServer)
+                    //remove node
+                    builder = RemoveNode(builder, "p", "id", "reply");
+                }
+				string link = string.Format("{0}?Guid={1}", protocallyCorrectUrl.AddFile("Unsubscribe.aspx"), StringHelpers.EscapeDataString(userProfile.GetItem("Guid")));
+                builder.Replace("|UNSUBSCRIBE_LINK|", link);
+			}
+			else
+			{
+                //remove node
+                builder = RemoveNode(builder, "p", "id", "links");
+                builder = RemoveNode(builder, "p", "id", "reply");
+			}
+
+            builder.Replace("|COMMENT_USERNAME|", HttpUtility.HtmlEncode(username));
+            builder.Replace("|COMMENT_DATE|", HttpUtility.HtmlEncode(timestamp.ToString()));
+            builder.Replace("|COMMENT_SUBJECT|", HttpUtility.HtmlEncode(subject));
+            builder.Replace("|COMMENT_TOPIC_TITLE|", HttpUtility.HtmlEncode(topicTitle));
+            builder.Replace("|COMMENT_TEXT|", HttpUtility.HtmlEncode(comment));
+
+            body = builder.ToString();
+
+            TrySendEmail(mMailSender, emailAddress, subjectLineFormat, body);
+		}
+
+		private void SendSameHelpSystemCommentNotification(string emailAddress, string topicTitle, string username, DateTime timestamp, string subject, string comment)
+		{
+			string body = "";
+			string subjectLine = "[TorbeTra Pulse]: A comment has been added to the Help system";
+
+			StringBuilder builder = new StringBuilder();
+			builder.AppendLine("<html>");
+			builder.AppendLine("<body>");
+			builder.Append("<div style='font-family: Verdana; font-size: 12px;'>");
+			builder.Append("<p>");
+			builder.Append(S.Get(79, "A comment has been added to the Help system."));
+			builder.Append("</p>");
+			builder.Append("<p>");
+
+            UserProfile userProfile = GetUserProfile(emailAddress);
+			if (userProfile != null)
+			{
+				builder.Append("If you do not want to receive notifications when comments are added to this help system, "
+					+ "please click here:");
+				builder.Append("<br />");
+
+				IUrl protocallyCorrectUrl = null;
+				if (mEmailWebsite.Scheme.Equals("https", StringComparison.InvariantCultureIgnoreCase))
+				{
+					protocallyCorrectUrl = mEmailWebsite;
+				}
+				else
+				{
+					protocallyCorrectUrl = new Url("https:" + mEmailWebsite.ToNoScheme());
+					if (!mIsTorbeTraFeedbackServer)
+					{
+						// Unfortunately, the only way to check if HTTPS is configured for IIS is by making a test HTTPS connection.
+						try
+						{
+							HttpWebRequest req = WebRequest.Create(protocallyCorrectUrl.ToString()) as HttpWebRequest;
+							req.GetResponse().Close();
+						}
+						catch (WebException webEx)
+						{
+							protocallyCorrectUrl = new Url("http:" + mEmailWebsite.ToNoScheme());
+						}
+					}
+				}
+				string link = string.Format("{0}?Guid={1}", protocallyCorrectUrl.AddFile("Unsubscribe.aspx"), StringHelpers.EscapeDataString(userProfile.GetItem("Guid")));
+				builder.AppendFormat("<a href=\"{0}\">{1}</a>", link, "Unsubscribe");
+			}
+			else
+			{
+				builder.Append(S.Get(58, "To change your notification preferences, open the Help system and click the \"Edit User Profile\" button."));
+			}
+
+			builder.Append("</p>");
+			builder.Append("<p>");
+			builder.AppendFormat("{0}: {1}", S.Get(12, "Username"), HttpUtility.HtmlEncode(username));
+			builder.Append("<br />");
+			builder.AppendFormat("{0}: {1}", S.Get(13, "Date"), HttpUtility.HtmlEncode(timestamp.ToString()));
+			builder.Append("<br />");
+			builder.AppendFormat("{0}: {1}", S.Get(14, "Subject"), HttpUtility.HtmlEncode(subject));
+			builder.Append("<br />");
+            builder.Append("<br />");
+            builder.AppendFormat("{0}: {1}", S.Get(15, "Topic"), HttpUtility.HtmlEncode(topicTitle));
+			builder.Append("<br />");
+            builder.AppendFormat("{0}: {1}", S.Get(16, "Comment"), HttpUtility.HtmlEncode(comment));
+			builder.Append("</p>");
+			builder.Append("</div>");
+			builder.AppendLine("</body>");
+			builder.AppendLine("</html>");
+			body = builder.ToString();
+
+            TrySendEmail(mMailSender, emailAddress, subjectLine, body);
+		}
+
+        private void SendSameHelpSystemCommentNotification1(string tid, string liveHelpKey, string topicTitle, string emailAddress, string username, DateTime timestamp, string subject, string comment, Guid commentID)
+		{
+            Dictionary<string, string> list = GetEmailNotification(liveHelpKey, EmailNotification.ReplyProject);
+            string bodyHTML = string.Empty;
+            string subjectLine = string.Empty;
+            list.TryGetValue("EmailText", out bodyHTML);
+            list.TryGetValue("EmailSubject", out subjectLine);
+
+            if (String.IsNullOrEmpty(bodyHTML) || String.IsNullOrEmpty(subjectLine))
+            {
+                SendSameHelpSystemCommentNotification(emailAddress, topicTitle, username, timestamp, subject, comment);
+                return;
+            }
+
+            string helpSystemName = GetHelpSystemName(liveHelpKey);
+
+            StringBuilder builder = new StringBuilder(bodyHTML);
+            string body = "";
+            string subjectLineFormat = String.Format("[{0}]: {1}", "TorbeTra Pulse", subjectLine.Replace("|SUBJECT_TOPIC_TITLE|", topicTitle).Replace("|SUBJECT_HELP_SYSTEM_NAME|", !String.IsNullOrEmpty(helpSystemName) ? helpSystemName : String.Empty));
+
+            builder.Replace("|HELP_SYSTEM_NAME|", !String.IsNullOrEmpty(helpSystemName) ? helpSystemName : String.Empty);
+
+            UserProfile userProfile = GetUserProfile(emailAddress);
+			if (userProfile != null)
+			{
+				IUrl protocallyCorrectUrl = null;
+				if (mEmailWebsite.Scheme.Equals("https", StringComparison.InvariantCultureIgnoreCase))
+				{
+					protocallyCorrectUrl = mEmailWebsite;
+				}
+				else
+				{
+					protocallyCorrectUrl = new Url("https:" + mEmailWebsite.ToNoScheme());
+					if (!mIsTorbeTraFeedbackServer)
+					{
+						try
+						{
+							HttpWebRequest req = WebRequest.Create(protocallyCorrectUrl.ToString()) as HttpWebRequest;
+							req.GetResponse().Close();
+						}
+						catch (WebException webEx)
+						{
+							protocallyCorrectUrl = new Url("http:" + mEmailWebsite.ToNoScheme());
+						}
+					}
+				}
+
+                string replyLink;
+                if (!String.IsNullOrEmpty(tid))
+                {
+                    replyLink = String.Format("{0}?Topic={1}&CommentID={2}&UserID={3}", protocallyCorrectUrl.AddFile("ReplyComment.aspx").ToString(), StringHelpers.EscapeDataString(tid), commentID, StringHelpers.EscapeDataString(userProfile.GetItem("Guid")));
+                    builder.Replace("|REPLY_LINK|", replyLink);
+                }
+                else
+                {
+                    //remove node
+                    builder = RemoveNode(builder, "p", "id", "reply");
+                }
+				string link = string.Format("{0}?Guid={1}", protocallyCorrectUrl.AddFile("Unsubscribe.aspx"), StringHelpers.EscapeDataString(userProfile.GetItem("Guid")));
+                builder.Replace("|UNSUBSCRIBE_LINK|", link);
+			}
+			else
+			{
+                //remove node
+                builder = RemoveNode(builder, "p", "id", "links");
+                builder = RemoveNode(builder, "p", "id", "reply");
+			}
+
+            builder.Replace("|COMMENT_USERNAME|", HttpUtility.HtmlEncode(username));
+            builder.Replace("|COMMENT_DATE|", HttpUtility.HtmlEncode(timestamp.ToString()));
+            builder.Replace("|COMMENT_SUBJECT|", HttpUtility.HtmlEncode(subject));
+            builder.Replace("|COMMENT_TOPIC_TITLE|", HttpUtility.HtmlEncode(topicTitle));
+            builder.Replace("|COMMENT_TEXT|", HttpUtility.HtmlEncode(comment));
+
+            body = builder.ToString();
+
+            TrySendEmail(mMailSender, emailAddress, subjectLineFormat, body);
+		}
+
+
+        private void TrySendEmail(string fromAddress, string toAddress, string subject, string content)
+        {
+            try
+            {
+                SendEmail(fromAddress, toAddress, subject, content);
+            }
+            catch (Exception)
+            {
+                // Fail Silently
+            }
+        }
+
+        private void SendEmail(string fromAddress, string toAddress, string subject, string content)
+        {
+            List<string> toAddresses = new List<string>(1);
+            toAddresses.Add(toAddress);
+
+            SendEmail(fromAddress, toAddresses, subject, content);
+        }
+
+        private void TrySendEmail(string fromAddress, IEnumerable<string> toAddresses, string subject, string content)
+        {
+            try
+            {
+                SendEmail(fromAddress, toAddresses, subject, content, null, null, null);
+            }
+            catch (Exception)
+            {
+                // Fail Silently
+            }
+        }
+
+        private void SendEmail(string fromAddress, IEnumerable<string> toAddresses, string subject, string content)
+        {
+            SendEmail(fromAddress, toAddresses, subject, content, null, null, null);
+        }
+
+        private void SendEmail(string fromAddress, string toAddress, string subject, string content, string server, string username, string password)
+        {
+            List<string> toAddresses = new List<string>(1);
+            toAddresses.Add(toAddress);
+
+            SendEmail(fromAddress, toAddresses, subject, content, server, username, password);
+        }
+
+        private void SendEmail(string fromAddress, IEnumerable<string> toAddresses, string subject, string content, string server, string username, string password)
+        {
+            using (SmtpClient smtpClient = CreateSmtpClient(server, username, password))
+            {
+                MailAddress fromMailAddress = new MailAddress(fromAddress);
+
+                using (MailMessage mailMessage = new MailMessage())
+                {
+                    mailMessage.From = fromMailAddress;
+                    foreach (string toAddress in toAddresses)
                     {
-                        return true;
-                    }
-
-                    // Else verify license
-                    DateTime licenseStart = DateTime.MinValue;
-                    DateTime licenseEnd = DateTime.MinValue;
-                    DateTime now = DateTime.Now;
-
-                    // Get Data
-                    Dictionary<String, Object> dbValues = new Dictionary<String, Object>();
-                    dbValues.Add("LiveHelpKey", liveHelpKey);
-                    List<Dictionary<String, Object>> list = SqlHelpers.SqlSelect(ConnectionString, "ProjectSetup", 
-                                    "StartTime, EndTime, Months", "LiveHelpKey = @LiveHelpKey", dbValues);
-
-                    // If no results
-                    if (list.Count == 0)
-                    {
-                        // Insert a new row into ProjectSetup
-                        Dictionary<String, Object> values = new Dictionary<String, Object>();
-                        values.Add("LiveHelpKey", liveHelpKey);
-                        values.Add("StartTime", now);
-                        values.Add("EndTime", now.AddDays(14));
-                        SqlHelpers.SqlInsert(ConnectionString, "ProjectSetup", values);
-
-                        return true;
-                    }
-
-                    // If results, Get values
-                    licenseEnd = SqlHelpers.GetValueDateTime(list[0], "EndTime");
-                    if (licenseEnd != DateTime.MinValue)
-                    {
-                        if (licenseEnd > now)
+                        if (!string.IsNullOrEmpty(toAddress))
                         {
-                            return true;
-                        }
-                        else
-                        {
-                            throw new LiveHelpServerException(LHSS.ExpiredKey, LiveHelpExceptionCode.KeyExpired);
+                            mailMessage.To.Add(toAddress);
                         }
                     }
 
-                    // Get license start
-                    licenseStart = SqlHelpers.GetValueDateTime(list[0], "StartTime");
-                    if (licenseStart == DateTime.MinValue)
+                    mailMessage.Body = content;
+                    mailMessage.BodyEncoding = Encoding.UTF8;
+                    mailMessage.IsBodyHtml = true;
+                    mailMessage.Subject = subject;
+                    mailMessage.SubjectEncoding = Encoding.UTF8;
+
+                    smtpClient.Send(mailMessage);
+                }
+            }
+        }
+
+        private void TrySendEmail(string fromAddress, IEnumerable<string> toAddresses, string subject, string content, string server, string username, string password)
+        {
+            try
+            {
+                SendEmail(fromAddress, toAddresses, subject, content, server, username, password);
+            }
+            catch (Exception)
+            {
+                // Fail Silently
+            }
+        }
+
+        private SmtpClient CreateSmtpClient(string server, string username, string password)
+		{
+	        PulseEmailController pec = new PulseEmailController(mConfiguration.SQLServer, mConfiguration.DatabaseName, mConfiguration.PulseDatabaseName, mConfiguration.SQLUsername, mConfiguration.SQLPassword);
+	        SmtpClient smtpClient = new SmtpClient(server ?? pec.SmtpServer, pec.SmtpPort);
+	        smtpClient.EnableSsl = pec.EnableSSl;
+	        NetworkCredential networkCredential = null;
+			if (username == null)
+	        {
+	        	string uname = pec.SmtpUsername;
+	        	string pass = pec.SmtpPassword;
+
+	        	if (string.IsNullOrEmpty(uname))
+	        	{
+	        		networkCredential = CredentialCache.DefaultNetworkCredentials;
+	        	}
+	        	else
+	        	{
+	        		networkCredential = new NetworkCredential(uname, pass);
+	        	}
+	        }
+	        else
+	        {
+	       		networkCredential = new NetworkCredential(username, password);
+	        }
+			smtpClient.Credentials = networkCredential;
+			return smtpClient;
+		}
+
+		private StringBuilder RemoveNode(StringBuilder builder, string tag, string attribute, string attributeValue)
+		{
+			var xmlDoc = new XmlDocument();
+			xmlDoc.XmlResolver = null;
+			xmlDoc.InnerXml = builder.ToString();
+
+			try
+			{
+				var bodyNode = xmlDoc.DocumentElement.LookupChild("body");
+				if (bodyNode != null)
+				{
+					var nodes = bodyNode.LookupDescendantsWithAttribute(tag, attribute, attributeValue);
+					foreach (XmlNode node in nodes)
+					{
+						node.ParentNode.RemoveChild(node);
+					}
+				}
+			}
+			catch { }
+
+			return new StringBuilder(xmlDoc.InnerXml);
+		}
+
+        /*
+         * Logging
+         */
+
+        protected void LogLine(string format, params object[] args)
+        {
+            string message = format;
+            if (args != null && args.Length > 0)
+            {
+                message = string.Format(format, args);
+            }
+            ExecContext.LogLine("Output", message);
+        }
+
+        protected void LogWarning(string format, params object[] args)
+        {
+            string message = format;
+            if (args != null && args.Length > 0)
+            {
+                message = string.Format(format, args);
+            }
+
+            LogEntry entry = new LogEntry();
+            entry.Subsystem = "LiveHelp LiveHelpServerController";
+            entry.Message = message;
+            LogWarning(entry);
+        }
+
+        protected void LogWarning(LogEntry e)
+        {
+            ExecContext.Log("Warnings", e);
+        }
+
+        protected void RaiseException(string format, params object[] args)
+        {
+            string message = format;
+            if (args != null && args.Length > 0)
+            {
+                message = string.Format(format, args);
+            }
+            throw new LiveHelpServerException(message);
+        }
+
+        public string ConnectionString
+        {
+            get
+            {
+                SqlConnectionStringBuilder sb = new SqlConnectionStringBuilder();
+                sb.DataSource = mServer;
+                sb.InitialCatalog = mDatabase;
+                sb.IntegratedSecurity = mUsername == null;
+                if (mUsername != null)
+                {
+                    sb.UserID = mUsername;
+                    sb.Password = mPassword;
+                }
+                return sb.ToString();
+            }
+        }
+
+        public bool EnableServerPassword
+        {
+            get
+            {
+                using (DatabaseWrapper db = new DatabaseWrapper(ExecContext, mServer, mDatabase, mUsername, mPassword))
+                {
+                    db.Connect();
+                    using (DbCommand cmd = db.CreateCommand())
                     {
-                        licenseStart = now;
+                        cmd.CommandText = @"
+SELECT     EnableServerPassword
+FROM         Admin
+";
+
+                        return cmd.ExecuteScalar().GetSafeDBValue<bool>(false);
                     }
-
-                    // Get license months
-                    int months = SqlHelpers.GetValueInt(list[0], "Months", -1);
-                    if (months == -1)
+                }
+            }
+            set
+            {
+                using (DatabaseWrapper db = new DatabaseWrapper(ExecContext, mServer, mDatabase, mUsername, mPassword))
+                {
+                    db.Connect();
+                    using (DbCommand cmd = db.CreateCommand())
                     {
-                        throw new LiveHelpServerException(LHSS.InternalError, LiveHelpExceptionCode.GeneralFailure);
-                    }
+                        cmd.CommandText = @"
+UPDATE    Admin
+SET              EnableServerPassword = @ServerPassword
+";
+                        db.AddWithValue(cmd, "ServerPassword", value);
 
-                    // Get license end from start and months
-                    licenseEnd = GetLicenseEnd(licenseStart, months);
-
-                    // Update table
-                    Dictionary<String, Object> updateValues = new Dictionary<String, Object>();
-                    updateValues.Add("StartTime", licenseStart);
-                    updateValues.Add("EndTime", licenseEnd);
-                    Dictionary<String, Object> condValues = new Dictionary<String, Object>();
-                    condValues.Add("LiveHelpKey", liveHelpKey);
-                    int ret = SqlHelpers.SqlUpdate(ConnectionString, "ProjectSetup", updateValues, null, "LiveHelpKey = @LiveHelpKey", condValues);
-
-                    // If it was correctly updated
-                    if (ret == 1)
-                    {
-                        return true;
-                    }
-                    else
-                    {
-                        throw new LiveHelpServerException(LHSS.InternalError, LiveHelpExceptionCode.GeneralFailure);
+                        cmd.ExecuteNonQuery();
                     }
                 }
             }
         }
 
-        private DateTime GetLicenseEnd(DateTime licenseStart, int licenseMonths)
+        /*
+         * Functional Routines
+         */
+
+        public int Version
         {
-            DateTime licenseEnd = DateTime.MinValue;
-
-            if (licenseStart.AddDays(1).Day == 1)
+            get
             {
-                licenseEnd = licenseStart;
-                licenseEnd = licenseEnd.AddDays(1);
-                licenseEnd = licenseEnd.AddMonths(licenseMonths);
-                licenseEnd = licenseEnd.AddDays(-1);
+                if (mVersion == -1)
+                {
+                    mVersion = GetVersion();
+                }
+                return mVersion;
             }
-            else
-            {
-                licenseEnd = licenseStart.AddMonths(licenseMonths);
-            }
-
-            return licenseEnd;
         }
     }
 }
