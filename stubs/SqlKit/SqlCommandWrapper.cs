@@ -1,9 +1,9 @@
 // Stand-in for the maker's TELTATRO.SqlKit: SQL Server access replaced by MariaDB through MySqlConnector.
 // This file: the command every DatabaseWrapper hands out, and the generic rewrite of T-SQL text into MariaDB text, so
-// that the project's SQL stays as written. The rules: R01 drops ';' before WITH, R02 WITH -> WITH RECURSIVE, R03 drops
-// the dbo schema, R04 DELETE T -> DELETE FROM T, R05/R06 DELETE ... FROM with joins, R07 UPDATE ... FROM, R08 bit
-// compared to 'True'/'False' -> 1/0, R09 '+' on strings -> '||', R10 '{guid}' literals -> 'guid', R11 float -> DOUBLE,
-// R12 @@IDENTITY/SCOPE_IDENTITY(), R13 table-name case, R14 integer AVG.
+// that the project's SQL stays as written. The rules, in the order applied: drop ';' before WITH, WITH -> WITH RECURSIVE,
+// drop the dbo schema, DELETE T -> DELETE FROM T, DELETE ... FROM with joins, UPDATE ... FROM, bit compared to
+// 'True'/'False' -> 1/0, '+' on strings -> '||', '{guid}' literals -> 'guid', float -> DOUBLE, @@IDENTITY/SCOPE_IDENTITY(),
+// integer AVG, and last the table-name case.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -100,7 +100,7 @@ namespace TELTATRO.SqlKit
 
         private void AfterExecute()
         {
-            // A schema change makes the cached table names (rule R13) stale.
+            // A schema change makes the cached table names (for the table-name case) stale.
             if (mCommand.CommandType == CommandType.Text && SqlRewriter.IsSchemaChange(mCommandText))
             {
                 SqlRewriter.ClearTableNames();
@@ -110,7 +110,7 @@ namespace TELTATRO.SqlKit
 
     /// <summary>
     /// Rewrites the T-SQL forms that MariaDB (sql_mode=MSSQL) lacks, with regular expressions on the text.
-    /// String literals and comments are taken out first, so only R08/R09/R10 ever look at a literal.
+    /// String literals and comments are taken out first, so only the rules for 'True'/'False', '+' and '{guid}' ever look at a literal.
     /// </summary>
     internal static class SqlRewriter
     {
@@ -123,20 +123,20 @@ namespace TELTATRO.SqlKit
 
         private static readonly Regex smSplit = new Regex(@"'(?:[^']|'')*'|--[^\n]*|/\*.*?\*/", Options);
         private static readonly Regex smPlaceholder = new Regex("\u0001(\\d+)\u0002", Options);
-        private static readonly Regex smR01 = new Regex(Lead + @";\s*(?=WITH\b)", Options);
-        private static readonly Regex smR02 = new Regex(Lead + @"WITH\s+(?!RECURSIVE\b)", Options);
-        private static readonly Regex smR03 = new Regex(@"(" + Id + @")\s*\.\s*(?:\[dbo\]|dbo)\s*\.", Options);
-        private static readonly Regex smR04 = new Regex(Lead + @"DELETE\s+(?!FROM\b)(" + Id + @")(\s*(?:WHERE\b.*)?)$", Options);
-        private static readonly Regex smR05 = new Regex(Lead + @"DELETE\s+FROM\s+(" + Id + @")\s+FROM\b", Options);
-        private static readonly Regex smR06 = new Regex(Lead + @"DELETE\s+(?!FROM\b)(" + Id + @")(\s+FROM\s+)(.*)$", Options);
-        private static readonly Regex smR07 = new Regex(Lead + @"UPDATE\s+(\S+)\s+SET\s+((?:(?!\bWHERE\b).)*?)\s+FROM\s+(.*?)\s+WHERE\s+(.*)$", Options);
-        private static readonly Regex smR08 = new Regex(@"(=|<>|!=)(\s*)\u0001(\d+)\u0002", Options);
-        private static readonly Regex smR09 = new Regex(@"(?<=\u0002\s*)\+|\+(?=\s*\u0001)", Options);
-        private static readonly Regex smR10 = new Regex(@"^'\{([0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12})\}'$", Options);
-        private static readonly Regex smR11 = new Regex(@"\bAS\s+float\b", Options);
-        private static readonly Regex smR12 = new Regex(@"@@IDENTITY\b|\bSCOPE_IDENTITY\s*\(\s*\)", Options);
-        private static readonly Regex smR14 = new Regex(@"\bAVG\s*\(\s*([\w.\[\]]+)\s*\)", Options);
-        private static readonly Regex smR13 = new Regex(
+        private static readonly Regex smSemicolonBeforeWith = new Regex(Lead + @";\s*(?=WITH\b)", Options);
+        private static readonly Regex smPlainWith = new Regex(Lead + @"WITH\s+(?!RECURSIVE\b)", Options);
+        private static readonly Regex smDboSchema = new Regex(@"(" + Id + @")\s*\.\s*(?:\[dbo\]|dbo)\s*\.", Options);
+        private static readonly Regex smDeleteWithoutFrom = new Regex(Lead + @"DELETE\s+(?!FROM\b)(" + Id + @")(\s*(?:WHERE\b.*)?)$", Options);
+        private static readonly Regex smDeleteFromFrom = new Regex(Lead + @"DELETE\s+FROM\s+(" + Id + @")\s+FROM\b", Options);
+        private static readonly Regex smDeleteTargetFrom = new Regex(Lead + @"DELETE\s+(?!FROM\b)(" + Id + @")(\s+FROM\s+)(.*)$", Options);
+        private static readonly Regex smUpdateFrom = new Regex(Lead + @"UPDATE\s+(\S+)\s+SET\s+((?:(?!\bWHERE\b).)*?)\s+FROM\s+(.*?)\s+WHERE\s+(.*)$", Options);
+        private static readonly Regex smComparedToLiteral = new Regex(@"(=|<>|!=)(\s*)\u0001(\d+)\u0002", Options);
+        private static readonly Regex smPlusBesideLiteral = new Regex(@"(?<=\u0002\s*)\+|\+(?=\s*\u0001)", Options);
+        private static readonly Regex smBracedGuid = new Regex(@"^'\{([0-9A-F]{8}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{4}-[0-9A-F]{12})\}'$", Options);
+        private static readonly Regex smAsFloat = new Regex(@"\bAS\s+float\b", Options);
+        private static readonly Regex smIdentity = new Regex(@"@@IDENTITY\b|\bSCOPE_IDENTITY\s*\(\s*\)", Options);
+        private static readonly Regex smAverage = new Regex(@"\bAVG\s*\(\s*([\w.\[\]]+)\s*\)", Options);
+        private static readonly Regex smTableName = new Regex(
             @"(?<=\b(?:FROM|JOIN|INTO|UPDATE|TABLE|DELETE)\s+\(*\s*)" + Id + @"|\[[^\]]+\](?=\s*\.)|(?<![\w@.\[\u0001])\w+(?=\s*\.)", Options);
         private static readonly Regex smSchemaChange = new Regex(@"^(?>\s+|--[^\n]*|/\*.*?\*/)*(?:CREATE|DROP|ALTER|RENAME)\b", Options);
         private static readonly HashSet<string> smNotAlias = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -199,7 +199,7 @@ namespace TELTATRO.SqlKit
             return tables;
         }
 
-        /// <summary>Applies R01...R12, R14, then R13 (table-name case, when tableNames is given).</summary>
+        /// <summary>Applies the rules in the order listed at the top of this file (the table-name case when tableNames is given).</summary>
         public static string Rewrite(string sql, Dictionary<string, string> tableNames)
         {
             // Take out literals and comments: "\u0001n\u0002" stands for the n-th one.
@@ -210,14 +210,14 @@ namespace TELTATRO.SqlKit
                 return LiteralStart + (literals.Count - 1) + LiteralEnd;
             });
 
-            text = smR01.Replace(text, "$1");
-            text = smR02.Replace(text, "$1WITH RECURSIVE ");
-            text = smR03.Replace(text, "$1.");
-            text = smR04.Replace(text, "$1DELETE FROM $2$3");
-            text = smR05.Replace(text, "$1DELETE $2 FROM");
-            text = smR06.Replace(text, ReplaceAliasedDeleteTarget);
-            text = smR07.Replace(text, ReplaceUpdateFrom);
-            text = smR08.Replace(text, m =>
+            text = smSemicolonBeforeWith.Replace(text, "$1");
+            text = smPlainWith.Replace(text, "$1WITH RECURSIVE ");
+            text = smDboSchema.Replace(text, "$1.");
+            text = smDeleteWithoutFrom.Replace(text, "$1DELETE FROM $2$3");
+            text = smDeleteFromFrom.Replace(text, "$1DELETE $2 FROM");
+            text = smDeleteTargetFrom.Replace(text, ReplaceAliasedDeleteTarget);
+            text = smUpdateFrom.Replace(text, ReplaceUpdateFrom);
+            text = smComparedToLiteral.Replace(text, m =>
             {
                 string literal = literals[int.Parse(m.Groups[3].Value)];
                 if (string.Equals(literal, "'True'", StringComparison.OrdinalIgnoreCase))
@@ -230,23 +230,23 @@ namespace TELTATRO.SqlKit
                 }
                 return m.Value;
             });
-            text = smR09.Replace(text, "||");
+            text = smPlusBesideLiteral.Replace(text, "||");
             for (int i = 0; i < literals.Count; i++)
             {
-                literals[i] = smR10.Replace(literals[i], m => "'" + m.Groups[1].Value.ToLowerInvariant() + "'");
+                literals[i] = smBracedGuid.Replace(literals[i], m => "'" + m.Groups[1].Value.ToLowerInvariant() + "'");
             }
-            text = smR11.Replace(text, "AS DOUBLE");
-            text = smR12.Replace(text, m => m.Value.StartsWith("@") ? "CAST(@@IDENTITY AS DECIMAL(38,0))" : "CAST(LAST_INSERT_ID() AS DECIMAL(38,0))");
-            text = smR14.Replace(text, "TRUNCATE(AVG($1), 0)");
+            text = smAsFloat.Replace(text, "AS DOUBLE");
+            text = smIdentity.Replace(text, m => m.Value.StartsWith("@") ? "CAST(@@IDENTITY AS DECIMAL(38,0))" : "CAST(LAST_INSERT_ID() AS DECIMAL(38,0))");
+            text = smAverage.Replace(text, "TRUNCATE(AVG($1), 0)");
             if (tableNames != null && tableNames.Count > 0)
             {
-                text = smR13.Replace(text, m => MapTableName(m.Value, tableNames));
+                text = smTableName.Replace(text, m => MapTableName(m.Value, tableNames));
             }
 
             return smPlaceholder.Replace(text, m => literals[int.Parse(m.Groups[1].Value)]);
         }
 
-        /// <summary>R06: "DELETE T FROM ... JOIN T a ON ..." must name the alias in MariaDB.</summary>
+        /// <summary>"DELETE T FROM ... JOIN T a ON ..." must name the alias in MariaDB.</summary>
         private static string ReplaceAliasedDeleteTarget(Match m)
         {
             string target = m.Groups[2].Value;
@@ -259,7 +259,7 @@ namespace TELTATRO.SqlKit
             return m.Groups[1].Value + "DELETE " + target + m.Groups[3].Value + from;
         }
 
-        /// <summary>R07: T-SQL "UPDATE T SET ... FROM joins WHERE ..." -> MariaDB "UPDATE joins SET ... WHERE ...".</summary>
+        /// <summary>T-SQL "UPDATE T SET ... FROM joins WHERE ..." -> MariaDB "UPDATE joins SET ... WHERE ...".</summary>
         private static string ReplaceUpdateFrom(Match m)
         {
             string target = m.Groups[2].Value;
@@ -271,7 +271,7 @@ namespace TELTATRO.SqlKit
             return m.Groups[1].Value + "UPDATE " + from + " SET " + m.Groups[3].Value + " WHERE " + m.Groups[5].Value;
         }
 
-        /// <summary>R13: a table name written in another case gets the schema's spelling (names are case-sensitive here).</summary>
+        /// <summary>A table name written in another case gets the schema's spelling (names are case-sensitive here).</summary>
         private static string MapTableName(string name, Dictionary<string, string> tableNames)
         {
             bool bracketed = name.StartsWith("[");
