@@ -271,9 +271,8 @@ namespace TELTATRO.AppKit
 
         private void Wire(Control parent)
         {
-            foreach (Control c in parent.Controls)
+            foreach (Control control in parent.Controls)
             {
-                Control control = c;
                 if (control is Dialog)
                 {
                     continue;
