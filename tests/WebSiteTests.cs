@@ -118,10 +118,10 @@ namespace BackEnd.Tests
             }
         }
 
-        private void Click(string button)
+        private void Click(string name)
         {
-            Button control = mEditor.Controls.Find(button, true).OfType<Button>().First();
-            control.PerformClick();
+            Button button = mEditor.Controls.Find(name, true).OfType<Button>().First();
+            button.PerformClick();
         }
 
         /// <summary>Writes the site's PulseServer (the URL the admin program reads at its start).</summary>
