@@ -173,7 +173,7 @@ namespace App.FeedbackServerApp
 
 		bool AreServicesStarted()
 		{
-			List<ServiceInfo> selected = new List<ServiceInfo>(from DataGridViewRow row in from DataGridViewRow row in mServices.SelectedRows select row select row.Tag as ServiceInfo);
+			List<ServiceInfo> selected = new List<ServiceInfo>(from DataGridViewRow row in mServices.SelectedRows select row.Tag as ServiceInfo);
 
 			ServiceInfo service = selected.Find(a => a.State == ServiceRunningState.Running);
 
@@ -182,7 +182,7 @@ namespace App.FeedbackServerApp
 
 		bool AreServicesStopped()
 		{
-			List<ServiceInfo> selected = new List<ServiceInfo>(from DataGridViewRow row in from DataGridViewRow row in mServices.SelectedRows select row select row.Tag as ServiceInfo);
+			List<ServiceInfo> selected = new List<ServiceInfo>(from DataGridViewRow row in mServices.SelectedRows select row.Tag as ServiceInfo);
 
 			ServiceInfo service = selected.Find(a => a.State == ServiceRunningState.Stopped);
 
