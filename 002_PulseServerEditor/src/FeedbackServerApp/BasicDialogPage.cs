@@ -26,7 +26,7 @@ namespace App.FeedbackServerApp
       get
       {
         FeedbackServerMdiEditor e = FindCallerEditor().RootEditor as FeedbackServerMdiEditor;
-        return (FeedbackServerWebSiteConfiguration)e.Configuration;
+        return e.Configuration;
       }
     }
 
