@@ -90,8 +90,8 @@ namespace App.FeedbackServerApp
 
         public override void Init()
         {
-            IUrl helpuUrl = new Url("resources:FeedbackServer.mchelpf/Manual.mchelp");
-            this.TryLoadHelpSystem(helpuUrl);
+            IUrl helpUrl = new Url("resources:FeedbackServer.mchelpf/Manual.mchelp");
+            this.TryLoadHelpSystem(helpUrl);
 
             base.Init();
         }
