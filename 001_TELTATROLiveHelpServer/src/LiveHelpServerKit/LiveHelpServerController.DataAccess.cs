@@ -688,12 +688,12 @@ VALUES     (@LiveHelpKey)
 
       private int GetTermID(string term)
       {
-         return GetID("SearchTerm", "Term", (object)term);
+         return GetID("SearchTerm", "Term", term);
       }
 
       private int GetStemID(string stem)
       {
-         return GetID("SearchStem", "Stem", (object)stem);
+         return GetID("SearchStem", "Stem", stem);
       }
 
       private int GetID(string tableName, string whereClause, Dictionary<string, object> whereMap)
