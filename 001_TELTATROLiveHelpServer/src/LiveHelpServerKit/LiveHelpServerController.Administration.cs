@@ -202,9 +202,9 @@ namespace TELTATRO.LiveHelpServerKit
 
         #region Project User
 
-        public void GetProjectUsers(string secretKey, XmlNode root)
+        public void GetProjectUsers(string liveHelpKey, XmlNode root)
         {
-            int projectSetupId = AcquireProjectSetupID(secretKey);
+            int projectSetupId = AcquireProjectSetupID(liveHelpKey);
 
             using (DatabaseWrapper database = new DatabaseWrapper(mServer, mDatabase, mUsername, mPassword))
             {
@@ -247,9 +247,9 @@ namespace TELTATRO.LiveHelpServerKit
             }
         }
 
-        public StringList GetProjectUsersList(string secretKey)
+        public StringList GetProjectUsersList(string liveHelpKey)
         {
-            int projectSetupId = AcquireProjectSetupID(secretKey);
+            int projectSetupId = AcquireProjectSetupID(liveHelpKey);
 
             using (DatabaseWrapper database = new DatabaseWrapper(mServer, mDatabase, mUsername, mPassword))
             {
@@ -278,9 +278,9 @@ namespace TELTATRO.LiveHelpServerKit
             }
         }
 
-        private StringList GetProjectUsersForNotification(string secretKey, NotificationType notification)
+        private StringList GetProjectUsersForNotification(string liveHelpKey, NotificationType notification)
         {
-            int projectSetupId = AcquireProjectSetupID(secretKey);
+            int projectSetupId = AcquireProjectSetupID(liveHelpKey);
 
             using (DatabaseWrapper database = new DatabaseWrapper(mServer, mDatabase, mUsername, mPassword))
             {
