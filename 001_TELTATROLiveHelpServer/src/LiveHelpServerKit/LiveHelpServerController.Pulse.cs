@@ -570,8 +570,8 @@ WHERE     (ProjectSetup.LiveHelpKey = @LiveHelpKey) AND
 				}
 			}
 
-			foreach(Guid opacComment in childComments) {
-				DeleteChildComments(liveHelpKey, opacComment);
+			foreach(Guid childCommentID in childComments) {
+				DeleteChildComments(liveHelpKey, childCommentID);
 			}
         }
 		#endregion
