@@ -176,7 +176,7 @@ WHERE (ProjectSetup.LiveHelpKey = @LiveHelpKey) AND (ProjectEmailSetup.Notificat
                 using (DbCommand command = wrapper.CreateCommand())
                 {
                     string sql = string.Empty;
-                    if (id == 3)
+                    if (id == (int)EmailNotification.Registration)
                     {
                         sql = "UPDATE Admin SET EmailSubject = @EmailSubject, EmailText = @EmailText";
                     }
