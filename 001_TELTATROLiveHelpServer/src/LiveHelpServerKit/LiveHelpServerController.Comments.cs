@@ -261,12 +261,12 @@ WHERE     (LiveHelpKey = @LiveHelpKey)
 			}
 
 			bool anonymousCommentsEnabled = false;
-			bool notificationsEnabled = false;
 			bool filteredCommentsEnabled = false;
-			string helpSystemName = null;
-			string projectName = null;
+			bool ratingEnabled = false;
+			string reviewerList = null;
+			string adminList = null;
 
-			GetProjectSettings(liveHelpKey, out anonymousCommentsEnabled, out notificationsEnabled, out filteredCommentsEnabled, out helpSystemName, out projectName);
+			GetProjectSettings(liveHelpKey, out anonymousCommentsEnabled, out filteredCommentsEnabled, out ratingEnabled, out reviewerList, out adminList);
 
 			if (!anonymousCommentsEnabled)
 			{
@@ -289,7 +289,7 @@ WHERE     (LiveHelpKey = @LiveHelpKey)
 
 			if (commentData.Status != CommentStatus.Accepted)
 			{
-				if (notificationsEnabled)
+				if (filteredCommentsEnabled)
 				{
 					commentData.Status = CommentStatus.Pending;
 				}
@@ -324,7 +324,7 @@ WHERE     (LiveHelpKey = @LiveHelpKey)
 
 			SqlHelpers.SqlInsert(ConnectionString, (System.Data.DataTable)commentData, "Comment", list.ToArray());
 
-			if (notificationsEnabled)
+			if (filteredCommentsEnabled)
 			{
 				if (sendCommentSubmittedNotification)
 				{
