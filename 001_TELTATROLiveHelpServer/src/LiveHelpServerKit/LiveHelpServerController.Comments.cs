@@ -634,9 +634,9 @@ WHERE     (LiveHelpKey = @LiveHelpKey)
 						string topicTitle = SqlHelpers.GetValueString(data, "TopicTitle");
 						string comment = SqlHelpers.GetValueString(data, "Comment");
 						string topicPath = SqlHelpers.GetValueString(data, "TopicPath");
-						string topicID2 = new LiveHelpTopicEncryptedId(liveHelpKey, null, topicPath, null).Encoded;
+						string tid = new LiveHelpTopicEncryptedId(liveHelpKey, null, topicPath, null).Encoded;
 
-						SendEmailNotifications(topicID2, liveHelpKey,
+						SendEmailNotifications(tid, liveHelpKey,
 							topicTitle, commentID, parentCommentID, topicID, userGuid, username, timestamp, subject, comment);
 					}
 				}
