@@ -396,7 +396,7 @@ WHERE     (LiveHelpKey = @LiveHelpKey)
 							if (userGuid != cd.UserGuid)
 							{
 								// a registered user made the comment, send email							
-								SendReplyCommentNotification1(tid, liveHelpKey, topicTitle, toEmailAddress, username,
+								SendReplyCommentNotificationFromTemplate(tid, liveHelpKey, topicTitle, toEmailAddress, username,
 											  timestamp, subject, comment, commentID, cd);
 
 								// add to list of sent emails
@@ -425,7 +425,7 @@ WHERE     (LiveHelpKey = @LiveHelpKey)
 				{
 					if (!emailSentList.Contains(email))
 					{
-						SendSameTopicCommentNotification1(tid, liveHelpKey, topicTitle, email, username, timestamp, subject, comment, commentID);
+						SendSameTopicCommentNotificationFromTemplate(tid, liveHelpKey, topicTitle, email, username, timestamp, subject, comment, commentID);
 
 						// add to list of sent emails
 						emailSentList.AddUnique(email);
@@ -449,7 +449,7 @@ WHERE     (LiveHelpKey = @LiveHelpKey)
 				{
 					if (!emailSentList.Contains(email))
 					{
-						SendSameHelpSystemCommentNotification1(tid, liveHelpKey, topicTitle, email, username, timestamp, subject, comment, commentID);
+						SendSameHelpSystemCommentNotificationFromTemplate(tid, liveHelpKey, topicTitle, email, username, timestamp, subject, comment, commentID);
 
 						// add to list of sent emails
 						emailSentList.AddUnique(email);

@@ -132,31 +132,31 @@ namespace TELTATRO.LiveHelpServerKit
         private Boolean IsTriggerForToday(TaskSchedulerKit.DaysOfTheWeek days)
         {
             DateTime today = DateTime.Now;
-            if (((ushort)days & 2) == 2 && today.DayOfWeek == DayOfWeek.Monday)
+            if ((days & DaysOfTheWeek.Monday) == DaysOfTheWeek.Monday && today.DayOfWeek == DayOfWeek.Monday)
             {
                 return true;
             }
-            if (((ushort)days & 4) == 4 && today.DayOfWeek == DayOfWeek.Tuesday)
+            if ((days & DaysOfTheWeek.Tuesday) == DaysOfTheWeek.Tuesday && today.DayOfWeek == DayOfWeek.Tuesday)
             {
                 return true;
             }
-            if (((ushort)days & 8) == 8 && today.DayOfWeek == DayOfWeek.Wednesday)
+            if ((days & DaysOfTheWeek.Wednesday) == DaysOfTheWeek.Wednesday && today.DayOfWeek == DayOfWeek.Wednesday)
             {
                 return true;
             }
-            if (((ushort)days & 16) == 16 && today.DayOfWeek == DayOfWeek.Thursday)
+            if ((days & DaysOfTheWeek.Thursday) == DaysOfTheWeek.Thursday && today.DayOfWeek == DayOfWeek.Thursday)
             {
                 return true;
             }
-            if (((ushort)days & 32) == 32 && today.DayOfWeek == DayOfWeek.Friday)
+            if ((days & DaysOfTheWeek.Friday) == DaysOfTheWeek.Friday && today.DayOfWeek == DayOfWeek.Friday)
             {
                 return true;
             }
-            if (((ushort)days & 64) == 64 && today.DayOfWeek == DayOfWeek.Saturday)
+            if ((days & DaysOfTheWeek.Saturday) == DaysOfTheWeek.Saturday && today.DayOfWeek == DayOfWeek.Saturday)
             {
                 return true;
             }
-            if (((ushort)days & 1) == 1 && today.DayOfWeek == DayOfWeek.Sunday)
+            if ((days & DaysOfTheWeek.Sunday) == DaysOfTheWeek.Sunday && today.DayOfWeek == DayOfWeek.Sunday)
             {
                 return true;
             }
@@ -166,51 +166,51 @@ namespace TELTATRO.LiveHelpServerKit
         private Boolean IsTriggerForThisMonth(TaskSchedulerKit.MonthsOfTheYear months)
         {
             DateTime today = DateTime.Now;
-            if (((ushort)months & 1) == 1 && today.Month == 1)
+            if ((months & MonthsOfTheYear.January) == MonthsOfTheYear.January && today.Month == 1)
             {
                 return true;
             }
-            if (((ushort)months & 2) == 2 && today.Month == 2)
+            if ((months & MonthsOfTheYear.February) == MonthsOfTheYear.February && today.Month == 2)
             {
                 return true;
             }
-            if (((ushort)months & 4) == 4 && today.Month == 3)
+            if ((months & MonthsOfTheYear.March) == MonthsOfTheYear.March && today.Month == 3)
             {
                 return true;
             }
-            if (((ushort)months & 8) == 8 && today.Month == 4)
+            if ((months & MonthsOfTheYear.April) == MonthsOfTheYear.April && today.Month == 4)
             {
                 return true;
             }
-            if (((ushort)months & 16) == 16 && today.Month == 5)
+            if ((months & MonthsOfTheYear.May) == MonthsOfTheYear.May && today.Month == 5)
             {
                 return true;
             }
-            if (((ushort)months & 32) == 32 && today.Month == 6)
+            if ((months & MonthsOfTheYear.June) == MonthsOfTheYear.June && today.Month == 6)
             {
                 return true;
             }
-            if (((ushort)months & 64) == 64 && today.Month == 7)
+            if ((months & MonthsOfTheYear.July) == MonthsOfTheYear.July && today.Month == 7)
             {
                 return true;
             }
-            if (((ushort)months & 128) == 128 && today.Month == 8)
+            if ((months & MonthsOfTheYear.August) == MonthsOfTheYear.August && today.Month == 8)
             {
                 return true;
             }
-            if (((ushort)months & 256) == 256 && today.Month == 9)
+            if ((months & MonthsOfTheYear.September) == MonthsOfTheYear.September && today.Month == 9)
             {
                 return true;
             }
-            if (((ushort)months & 512) == 512 && today.Month == 10)
+            if ((months & MonthsOfTheYear.October) == MonthsOfTheYear.October && today.Month == 10)
             {
                 return true;
             }
-            if (((ushort)months & 1024) == 1024 && today.Month == 11)
+            if ((months & MonthsOfTheYear.November) == MonthsOfTheYear.November && today.Month == 11)
             {
                 return true;
             }
-            if (((ushort)months & 2048) == 2048 && today.Month == 12)
+            if ((months & MonthsOfTheYear.December) == MonthsOfTheYear.December && today.Month == 12)
             {
                 return true;
             }

@@ -87,7 +87,7 @@ namespace TELTATRO.LiveHelpServerKit
                 h3Node.AppendInnerXml(String.Format("<b>Top {0} Operating Systems</b>", topOSCount));
                 body.InnerXml += h3Node.OuterXml;
 
-                IEnumerable<KeyValuePair<string, int>> searchResultsByDate = osList.OrderByDescending(searchResults => searchResults.Value).Take(topOSCount);
+                IEnumerable<KeyValuePair<string, int>> topOperatingSystems = osList.OrderByDescending(os => os.Value).Take(topOSCount);
 
                 XmlNodeCreator tableNode = new XmlNodeCreator("table");
                 tableNode.SetAttribute("style", "width: 400px;caption-side: top;");
@@ -110,11 +110,11 @@ namespace TELTATRO.LiveHelpServerKit
 
                 bool oddRow = false;
 
-                foreach (KeyValuePair<string, int> searchResult in searchResultsByDate)
+                foreach (KeyValuePair<string, int> operatingSystem in topOperatingSystems)
                 {
-                    bool isLast = searchResult.Key == searchResultsByDate.Last().Key;
+                    bool isLast = operatingSystem.Key == topOperatingSystems.Last().Key;
 
-                    mhtml.AppendFormat("<tr class=\"Body-Body{2}\"><td class=\"Body{3}-Column1-Body{2}\">{0}</td><td class=\"Body{4}-Column1-Body{2}\">{1}</td></tr>", searchResult.Key, searchResult.Value, oddRow ? "2" : "1", isLast ? "B" : "E", isLast ? "A" : "D");
+                    mhtml.AppendFormat("<tr class=\"Body-Body{2}\"><td class=\"Body{3}-Column1-Body{2}\">{0}</td><td class=\"Body{4}-Column1-Body{2}\">{1}</td></tr>", operatingSystem.Key, operatingSystem.Value, oddRow ? "2" : "1", isLast ? "B" : "E", isLast ? "A" : "D");
                     oddRow = !oddRow;
                 }
 

@@ -251,7 +251,7 @@ namespace TELTATRO.LiveHelpServerKit
             TrySendEmail(mMailSender, emailAddress, subject, source);
         }
 
-        private void SendNewCommentNotification1(string tid, string emailAddress, string liveHelpKey,
+        private void SendNewCommentNotificationFromTemplate(string tid, string emailAddress, string liveHelpKey,
                                                  string topicPath, string topicTitle, CommentData commentData,
                                                  bool includeSetStatusLinks)
         {
@@ -573,7 +573,7 @@ namespace TELTATRO.LiveHelpServerKit
             TrySendEmail(mMailSender, emailAddress, emailSubjectLine, source);
         }
 
-        private void SendReplyCommentNotification1(string tid, string liveHelpKey, string topicTitle,
+        private void SendReplyCommentNotificationFromTemplate(string tid, string liveHelpKey, string topicTitle,
                                                    string emailAddress, string username, DateTime timestamp,
                                                    string subject, string comment, Guid commentID,
                                                    CommentData parentCommentData)

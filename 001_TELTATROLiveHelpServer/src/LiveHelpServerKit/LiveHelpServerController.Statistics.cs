@@ -217,7 +217,7 @@ WHERE     (ProjectSetup.LiveHelpKey = @LiveHelpKey)
                             string topicTitle = SqlHelpers.GetSafeDBValue<string>(reader["TopicTitle"]);
 
                             int viewCount = GetTopicViewCount(topicID, fromDateTime, toDateTime);
-                            double averageRating = GetAverageRating2(topicID, fromDateTime, toDateTime);
+                            double averageRating = GetAverageRatingValue(topicID, fromDateTime, toDateTime);
                             int feedbackCount = GetFeedbackCount(topicID, fromDateTime, toDateTime);
 
                             if (viewCount != 0 || feedbackCount != 0)
@@ -590,7 +590,7 @@ GROUP BY OperatingSystemStats.OperatingSystem, TotalViewCountTable.TotalViewCoun
             StringList usernames = GetProjectUsersForNotification(liveHelpKey, NotificationType.TopicRated);
             if (usernames != null && usernames.Count > 0)
             {
-                double newRating = this.GetAverageRating2(topicID, null, null);
+                double newRating = this.GetAverageRatingValue(topicID, null, null);
                 SendTopicRatedNotification(liveHelpKey, usernames.ToArray(), topicIDObj.Topic, topicIDObj.Title, rating, newRating, dt);
             }
         }
@@ -701,7 +701,7 @@ GROUP BY Rating
             return doc;
         }
 
-        double GetAverageRating2(int topicID, Nullable<DateTime> fromDateTime, Nullable<DateTime> toDateTime)
+        double GetAverageRatingValue(int topicID, Nullable<DateTime> fromDateTime, Nullable<DateTime> toDateTime)
         {
             double rating = -1;
 

@@ -356,7 +356,7 @@ namespace TELTATRO.LiveHelpServerKit
             TrySendEmail(mMailSender, emailAddress, subjectLine, body);
 		}
 
-        private void SendSameTopicCommentNotification1(string tid, string liveHelpKey, string topicTitle, string emailAddress, string username, DateTime timestamp, string subject, string comment, Guid commentID)
+        private void SendSameTopicCommentNotificationFromTemplate(string tid, string liveHelpKey, string topicTitle, string emailAddress, string username, DateTime timestamp, string subject, string comment, Guid commentID)
 		{
             Dictionary<string, string> list = GetEmailNotification(liveHelpKey, EmailNotification.ReplyCommenter);
             string bodyHTML = string.Empty;
@@ -507,7 +507,7 @@ namespace TELTATRO.LiveHelpServerKit
             TrySendEmail(mMailSender, emailAddress, subjectLine, body);
 		}
 
-        private void SendSameHelpSystemCommentNotification1(string tid, string liveHelpKey, string topicTitle, string emailAddress, string username, DateTime timestamp, string subject, string comment, Guid commentID)
+        private void SendSameHelpSystemCommentNotificationFromTemplate(string tid, string liveHelpKey, string topicTitle, string emailAddress, string username, DateTime timestamp, string subject, string comment, Guid commentID)
 		{
             Dictionary<string, string> list = GetEmailNotification(liveHelpKey, EmailNotification.ReplyProject);
             string bodyHTML = string.Empty;
