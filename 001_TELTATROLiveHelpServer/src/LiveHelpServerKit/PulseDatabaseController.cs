@@ -1143,10 +1143,10 @@ INSERT into [ActivityDelivery] (Id, ActivityId, FeedFilterId, IsPrimary, Sequenc
 			{
 				return Guid.Empty;
 			}
-			bool disabled = (bool)loginInfo["Deleted"];
-			bool deleted = (bool)loginInfo["Disabled"];
+			bool deleted = (bool)loginInfo["Deleted"];
+			bool disabled = (bool)loginInfo["Disabled"];
 			Guid accountId = (Guid)loginInfo["AccountId"];
-			if (disabled || deleted)
+			if (deleted || disabled)
 			{
 				return Guid.Empty;
 			}
