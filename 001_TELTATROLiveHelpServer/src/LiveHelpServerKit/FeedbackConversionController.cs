@@ -360,27 +360,27 @@ namespace TELTATRO.LiveHelpServerKit
 			List<Dictionary<string, object>> rows = mFeedbackDB.GetComments();
 			foreach (Dictionary<string, object> row in rows)
 			{
-				object tObj = null;
-				Guid tGuid = Guid.Empty;
+				object value = null;
+				Guid parentCommentGuid = Guid.Empty;
 				int rowID = (int)row["ID"];
 				Guid commentGuid = (Guid)row["CommentID"];
-				row.TryGetValue("ParentCommentID", out tObj);
-				if (tObj != DBNull.Value) //null
+				row.TryGetValue("ParentCommentID", out value);
+				if (value != DBNull.Value) //null
 				{
-					tGuid = (Guid)tObj;
+					parentCommentGuid = (Guid)value;
 				}
 				int topicID = (int)row["TopicID"];
 				byte status = (byte)row["Status"];
 				Guid userGuid = Guid.Empty;
-				tObj = null;
-				row.TryGetValue("UserGuid", out tObj);
-				if (tObj != DBNull.Value) //null
+				value = null;
+				row.TryGetValue("UserGuid", out value);
+				if (value != DBNull.Value) //null
 				{
-					userGuid = (Guid)tObj;
+					userGuid = (Guid)value;
 				}
 				string comment = (string)row["Comment"];
 				DateTime timeStamp = (DateTime)row["Timestamp"];
-				feedbackComments.Add(new ImportCommentData() { Comment = comment, CommentID = commentGuid, ParentCommentID = (tGuid == Guid.Empty) ? null : new Guid?(tGuid), RowID = rowID, Status = status, Timestamp = timeStamp, TopicID = topicID, UserGuid = (userGuid == Guid.Empty) ? null : new Guid?(userGuid) });
+				feedbackComments.Add(new ImportCommentData() { Comment = comment, CommentID = commentGuid, ParentCommentID = (parentCommentGuid == Guid.Empty) ? null : new Guid?(parentCommentGuid), RowID = rowID, Status = status, Timestamp = timeStamp, TopicID = topicID, UserGuid = (userGuid == Guid.Empty) ? null : new Guid?(userGuid) });
 			}
 			return feedbackComments;
 		}
