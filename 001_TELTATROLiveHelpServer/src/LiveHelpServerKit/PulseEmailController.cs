@@ -124,10 +124,10 @@ namespace TELTATRO.LiveHelpServerKit
             try
             {
                 string emailToken = "\"email\":";
-                int eindex = setting.IndexOf(emailToken);
-                int estart = setting.IndexOf(",\"displayName\":");
+                int emailTokenIndex = setting.IndexOf(emailToken);
+                int emailEnd = setting.IndexOf(",\"displayName\":");
 
-                string email = setting.Substring(eindex + emailToken.Length, estart - eindex - emailToken.Length);
+                string email = setting.Substring(emailTokenIndex + emailToken.Length, emailEnd - emailTokenIndex - emailToken.Length);
                 return email.Trim(new char[] { '"' });
             }
             catch
@@ -139,10 +139,10 @@ namespace TELTATRO.LiveHelpServerKit
         {
             try
             {
-                string emailToken = "\"displayName\":";
-                int eindex = setting.IndexOf(emailToken);
+                string displayNameToken = "\"displayName\":";
+                int displayNameTokenIndex = setting.IndexOf(displayNameToken);
 
-                string display = setting.Substring(eindex + emailToken.Length, setting.Length - eindex - emailToken.Length - 1);
+                string display = setting.Substring(displayNameTokenIndex + displayNameToken.Length, setting.Length - displayNameTokenIndex - displayNameToken.Length - 1);
                 return display.Trim(new char[] { '"' });
             }
             catch
