@@ -58,7 +58,7 @@ namespace TELTATRO.LiveHelpServerKit
 		
 		private List<PulseAccountData> ImportUsers(List<ImportCommentData> feedbackComments)
 		{
-			List<TELTATRO.LiveHelpCommonKit.UserProfile> dataRows = mFeedbackDB.GetUserProfiles("Status", 0);
+			List<TELTATRO.LiveHelpCommonKit.UserProfile> dataRows = mFeedbackDB.GetUserProfiles("Status", (int)UserProfileStatus.Approved);
 			List<PulseAccountData> pulseAccounts = new List<PulseAccountData>();
 			List<Dictionary<string, object>> projectUsers = mFeedbackDB.GetProjectUsers();
 			StringList usersAccessed = new StringList();
@@ -225,7 +225,7 @@ namespace TELTATRO.LiveHelpServerKit
 				pulseDB.InsertDomainSecurityGroup(secID, pair.Key, (int)pair.Value);
 			}
 			
-			pulseDB.InsertFeedFilter(filterID, topicTitle, string.Empty, feedID, secID, true, 0);
+			pulseDB.InsertFeedFilter(filterID, topicTitle, string.Empty, feedID, secID, true, (int)PulseFeedFilterType.Default);
 
 			return true;
 		}
