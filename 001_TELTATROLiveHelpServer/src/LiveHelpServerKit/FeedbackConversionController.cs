@@ -19,7 +19,7 @@ namespace TELTATRO.LiveHelpServerKit
 		
 		public FeedbackConversionController(string feedbackServer, string feedbackDB, string feedbackUser, string feedbackPassword, string pulseServer, string pulseDB, string pulseUser, string pulsePassword)
 		{
-			mFeedbackDB = new LiveHelpServerController(feedbackServer, feedbackDB, feedbackUser, feedbackPassword, (IUrl)null);
+			mFeedbackDB = new LiveHelpServerController(feedbackServer, feedbackDB, feedbackUser, feedbackPassword, null);
 			mPulseDB = new PulseDatabaseController(pulseServer, feedbackDB, pulseDB, pulseUser, pulsePassword);
 			PulseDatabaseController.InitShared(pulseServer, feedbackDB, pulseDB, pulseUser, pulsePassword);
 		}
